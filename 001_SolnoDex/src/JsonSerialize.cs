@@ -1,0 +1,54 @@
+using Newtonsoft.Json;
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+namespace SolnoDex
+{
+    class JsonSerialize
+    {
+        private class JsonTextWriterOptimized : JsonTextWriter
+        {
+            public JsonTextWriterOptimized(TextWriter textWriter) : base(textWriter) { }
+
+            public override void WriteValue(decimal value)
+            {
+                // Rounds half-to-even to eight decimals, so at most eight fractional digits reach
+                // the JSON text.
+                value = Math.Round(value, 8);
+                value = Math.Round((value + 0.000000001M) / 100000000M * 100000000M - 0.000000001M, 8);
+                base.WriteValue(value);
+            }
+        }
+
+        /// <summary>
+        /// Writes compact JSON with the invariant culture. Tries twice, 50 ms apart, and returns
+        /// whatever text the builder holds afterwards.
+        /// </summary>
+        internal static string Serialize(object pObject)
+        {
+            var YourSerializer = JsonSerializer.Create();
+            StringBuilder sb = new StringBuilder(256);
+            using (JsonTextWriter jw = new JsonTextWriterOptimized(new StringWriter(sb, CultureInfo.InvariantCulture)))
+            {
+                jw.Formatting = Formatting.None;
+                for (int i = 0; i < 2; i++)
+                {
+                    try
+                    {
+                        // The break skips the pause once serialization succeeds.
+                        YourSerializer.Serialize(jw, pObject);
+                        break;
+                    }
+                    catch
+                    {
+                    }
+                    Thread.Sleep(50);
+                }
+            }
+            return sb.ToString();
+        }
+    }
+}
