@@ -68,6 +68,14 @@ namespace SolnoDex
         {
             KillExistingArbibotProcess();
             Dictionary<string, string> dic = Utils.LoadSettings();
+            if (dic.ContainsKey("subscriptions"))
+                try
+                {
+                    foreach (Subscription s in JsonConvert.DeserializeObject<List<Subscription>>(dic["subscriptions"]))
+                        UserInfo.User.Subscriptions.Add(s);
+                }
+                catch {}
+            UserInfo.User.Subscriptions.CollectionChanged += delegate { SaveSubscriptions(); };
             if(dic.ContainsKey("orders"))
                 try
                 {
@@ -489,10 +497,10 @@ namespace SolnoDex
                     tokenInfo.Token = null;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     Dictionary<string, string> dic = Utils.LoadSettings();
-                    if (dic.ContainsKey("SECRETARBIBOTAPIKEY"))
+                    if (dic.ContainsKey("SECRETNORNEVANAPIKEY"))
                     {
-                        string digit = new Totp(Base32Encoding.ToBytes(dic["SECRETARBIBOTAPIKEY"])).ComputeTotp(DateTime.UtcNow);
-                        string response = PostJWTRequest(httpClient, "new-access-token", dic["ARBIBOTAPIKEY"], "{\"code\":\"" + digit + "\"}").GetAwaiter().GetResult();
+                        string digit = new Totp(Base32Encoding.ToBytes(dic["SECRETNORNEVANAPIKEY"])).ComputeTotp(DateTime.UtcNow);
+                        string response = PostJWTRequest(httpClient, "new-access-token", dic["NORNEVANAPIKEY"], "{\"code\":\"" + digit + "\"}").GetAwaiter().GetResult();
                         if (response.StartsWith("{"))
                         {
                             try
@@ -501,7 +509,7 @@ namespace SolnoDex
                                 log.Info("Success: " + accessToken.Success);
                                 if (accessToken.Success)
                                 {
-                                    string json = new JwtDecoder(new JsonNetSerializer(), null, new JwtBase64UrlEncoder()).Decode(accessToken.Result.Token);
+                                    string json = new JwtDecoder(new JsonNetSerializer(), null, new JwtBase64UrlEncoder()).Decode(accessToken.Result.Token, (byte[])null, false);
                                     UserInfo.User.CopyPropertyValues(JsonConvert.DeserializeObject<UserInfo>(json));
                                     log.Info("Decode token: " + UserInfo.User.Service.trade_bot + ", type: " + UserInfo.User.Service.type + ", NickName: " + UserInfo.User.NickName);
                                     try

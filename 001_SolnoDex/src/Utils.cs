@@ -14,8 +14,6 @@ using SolnoDex.Views;
 using System.Windows.Media;
 using Application = System.Windows.Application;
 using System.Security;
-using Coinbase.Pro;
-using Coinbase.Pro.Models;
 using NLog;
 using System.Security.Cryptography;
 using System.Runtime.Serialization;
@@ -469,6 +467,7 @@ namespace SolnoDex
                         int i = allFiles.Length - 1;
                         File.Delete(file);
                         File.Move(allFiles[i], file);
+                        settingsFileBytes = null;
                         return LoadSettings();
                     }
                 }

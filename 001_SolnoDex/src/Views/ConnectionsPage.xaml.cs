@@ -1,7 +1,6 @@
 using SolnoDex.api;
 using SolnoDex.models;
 using SolnoDex.Properties;
-using SolnoDex.Utils;
 using SolnoDex.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -51,7 +50,7 @@ namespace SolnoDex.Views {
 
                 if (Environment.GetCommandLineArgs().Contains("-autostart"))
                 {
-                    Dictionary<string, string> stocks = Utils.Utils.LoadSettings();
+                    Dictionary<string, string> stocks = Utils.LoadSettings();
                     if (stocks == null || stocks.Count < 4)
                     {
                         Application.Current.Shutdown();

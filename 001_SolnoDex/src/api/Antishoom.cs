@@ -1,4 +1,3 @@
-using SolnoDex.hubs;
 using SolnoDex.models;
 using Newtonsoft.Json;
 using System;
@@ -41,9 +40,9 @@ namespace SolnoDex.api
                     // если в течение 9 секунд идут несколько сигналов на округлении, значит, это может быть кривая цена.
                     if (dicSignalTime.ContainsKey(key))
                     {
-                        // Whole seconds are truncated: a gap of 8.9 s counts as 8 and is skipped,
-                        // 9.0 s passes.
-                        if ((int)(sentTime - dicSignalTime[key]).TotalSeconds < 9)
+                        // A gap of 8.9 s is skipped, 9.0 s passes. The gap is not cast to int: the
+                        // one from MinValue would overflow and count as a repeat.
+                        if ((sentTime - dicSignalTime[key]).TotalSeconds < 9)
                         {
                             skip = true;
                         }
@@ -82,7 +81,7 @@ namespace SolnoDex.api
                     // если в течение 9 секунд идут несколько сигналов на округлении, значит, это может быть кривая цена.
                     if (dicSignalTime.ContainsKey(key))
                     {
-                        if ((int)(sentTime - dicSignalTime[key]).TotalSeconds < 9)
+                        if ((sentTime - dicSignalTime[key]).TotalSeconds < 9)
                         {
                             skip = true;
                         }

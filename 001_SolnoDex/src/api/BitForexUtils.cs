@@ -355,9 +355,8 @@ namespace SolnoDex.api
             pFrozen = 0;
             pAvailable = 0;
             Connected = false;
-            // Both "USD" and "usd" map to "usdt" only after the Replace, because the Replace is
-            // case-sensitive and runs before ToLower.
-            string result = PostRequest("fund/mainAccount", "&currency=" + pSymbol.Replace("USD", "usdt").ToLower()).GetAwaiter().GetResult();
+            // "USD" is asked as "usdt"; any other code, "USDT" included, is sent in lower case.
+            string result = PostRequest("fund/mainAccount", "&currency=" + (pSymbol.ToUpper() == "USD" ? "usdt" : pSymbol.ToLower())).GetAwaiter().GetResult();
             if (!String.IsNullOrEmpty(result) && result.Contains("data"))
             {
                 try

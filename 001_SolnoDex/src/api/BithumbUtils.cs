@@ -27,7 +27,7 @@ namespace SolnoDex.api
     class BithumbUtils : StockAPI
     {
         private static readonly object lockWS = new object();
-        private static readonly Logger log = LogManager.GetCurrentClassLogger();
+        private static readonly NLog.Logger log = LogManager.GetCurrentClassLogger();
 
         const string API_URL = "https://global-openapi.bithumb.pro/openapi/v1";
 
@@ -602,7 +602,7 @@ namespace SolnoDex.api
         {
             Connected = false;
             pAvailable = 0;
-            var symbol = pSymbol.Replace("USD","USDT");
+            var symbol = pSymbol == "USD" ? "USDT" : pSymbol;
             var result = PostRequest("/spot/assetList", "\"assetType\":\"spot\",\"coinType\":\"" + symbol + "\"");
             if (result.Contains("data"))
             {

@@ -19,7 +19,7 @@ namespace SolnoDex.api
     internal class BitstampUtils : StockAPI, IDisposable
     {
         private const string APIENDPOINT = "/api/v2/";
-        private static readonly Logger log = LogManager.GetCurrentClassLogger();
+        private static readonly NLog.Logger log = LogManager.GetCurrentClassLogger();
         private static readonly object lockWS = new object();
         private string currencyToCheckIsAlive;
         private ExchangeInfo[] Filters;

@@ -1,5 +1,4 @@
 using SolnoDex.models;
-using Coinbase.Pro.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
@@ -459,7 +458,7 @@ namespace SolnoDex.api
         {
             pAvailable = 0;
             // Maps the currency name, so "USD" becomes "USDT", before the cache lookup.
-            string p = pSymbol.Replace("USD", "USDT");
+            string p = pSymbol == "USD" ? "USDT" : pSymbol;
             if (balances.ContainsKey(p))
                 pAvailable = balances[p];
             else

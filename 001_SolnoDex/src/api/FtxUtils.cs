@@ -187,18 +187,17 @@ namespace SolnoDex.api {
                 if (fillSz != null && side != null) {
                     bool buy = side.ToString() == "buy";
                     executedVol = GetDecimal(fillSz) * (buy ? 1 : -1);
-                    if (executedVol != 0 && buy) {
+                    if (executedVol != 0) {
                         // Bought volume is reduced by the taker fee, so a fill of 2 with a
                         // multiplier of 0.9993 is reported as 1.9986. Sells come back negative and
                         // are never scaled.
-                        executedVol *= volumeFeeMultiplier;
+                        if (buy) executedVol *= volumeFeeMultiplier;
                         if (r.Contains("avgFillPrice")) {
                             pOrder.Price = GetDecimal(jr.SelectToken("$.result.avgFillPrice"));
                             try {
                                 if (pOrder.OriginalVolume == 0) {
-                                    // This branch only runs for buys after the fee is applied, so
-                                    // executedVol is positive here and OriginalVolume is set to
-                                    // the fee-reduced fill.
+                                    // A sell takes the order's size, negated; a buy the
+                                    // fee-reduced fill.
                                     if (executedVol < 0) {
                                         pOrder.OriginalVolume = -GetDecimal(jr.SelectToken("$.result.size"));
                                     }
