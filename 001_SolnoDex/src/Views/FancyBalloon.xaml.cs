@@ -24,8 +24,10 @@ namespace SolnoDex.Views
 
         private void Yes_Click(object sender, RoutedEventArgs e)
         {
-            OnYes?.Invoke(this, EventArgs.Empty);
-            Application.Current.Shutdown();
+            // A balloon with an OnYes handler hands the answer on (to the open-orders warning);
+            // only the last question ends the program.
+            if (OnYes != null) OnYes(this, EventArgs.Empty);
+            else Application.Current.Shutdown();
         }
 
         private void No_Click(object sender, RoutedEventArgs e)
