@@ -56,8 +56,8 @@ namespace SolnoDex.api
         {
             try
             {
-                var req = await hh.GetAsync(API_URL + "/spot/config");
-                var res = await req.Content.ReadAsStringAsync();
+                var req = await hh.GetAsync(API_URL + "/spot/config").ConfigureAwait(false);
+                var res = await req.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (res.Contains("data") && res.Contains("spotConfig"))
                 {
                     string data = JObject.Parse(res).SelectToken("$.data").ToString();
@@ -131,7 +131,7 @@ namespace SolnoDex.api
                     };
                 }
 
-                if (Filters == null || Filters.Length==0 || (DateTime.Now - lastTimeGetExchangeInfo).TotalDays > 1) Filters = await GetExchangeInfo();
+                if (Filters == null || Filters.Length==0 || (DateTime.Now - lastTimeGetExchangeInfo).TotalDays > 1) Filters = await GetExchangeInfo().ConfigureAwait(false);
             }
             catch (Exception e)
             {

@@ -4,8 +4,12 @@ using SolnoDex.models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SolnoDex.Tests
@@ -84,6 +88,41 @@ namespace SolnoDex.Tests
             finally
             {
                 StockAPI.Instruments = null;
+            }
+        }
+
+        /// <summary>
+        /// The Console page asks for the orders history on its own thread and blocks it until the
+        /// answer comes: loading the exchange filters on the way must not need that thread back.
+        /// </summary>
+        [Fact]
+        public void OrdersHistoryDoesNotNeedTheCallersThread()
+        {
+            var api = new BithumbUtils { Apikey = "key", Secret = "secret" };
+            SetField(api, "hh", new HttpClient(new AnswersLater()) { BaseAddress = new Uri("https://global-openapi.bithumb.pro/") });
+            string history = null;
+            var page = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new NeverComesBack());
+                history = api.OrdersHistory();
+            }) { IsBackground = true };
+            page.Start();
+            Assert.True(page.Join(10000));
+            Assert.Equal("{\"code\":\"0\"}\n{\"code\":\"0\"}\n{\"code\":\"0\"}", history);
+        }
+
+        /// <summary>A UI thread that is blocked: what is posted to it never runs.</summary>
+        private class NeverComesBack : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
+        }
+
+        private class AnswersLater : HttpMessageHandler
+        {
+            protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                await Task.Delay(10).ConfigureAwait(false);
+                return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"code\":\"0\"}") };
             }
         }
 
