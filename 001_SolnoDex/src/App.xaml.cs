@@ -16,6 +16,11 @@ namespace SolnoDex
             new Thread(RunEngine) { IsBackground = true }.Start();
         }
 
+        private void Application_Exit(object sender, ExitEventArgs e)
+        {
+            Utils.NotifyIcon?.Dispose();
+        }
+
         /// <summary>
         /// A pass of the engine every 30 seconds; a failed pass is logged and the next one comes.
         /// </summary>
