@@ -248,7 +248,10 @@ namespace SolnoDex.api
             }
             internal virtual bool BalanceIsEnoughToBuy(string pSymbol, decimal pNeededVolume, decimal pPrice, out decimal pAvailable)
             {
-                  return BalanceIsEnoughToSell(pSymbol, pNeededVolume, pPrice, out pAvailable);
+                  // Buying is paid in the quote currency; the volume it can buy is handed back.
+                  bool enough = BalanceIsEnough(GetSymbolToBuy(pSymbol), GetVolumeToBuyWithFee(pSymbol, pNeededVolume) * pPrice, out pAvailable);
+                  pAvailable = GetVolumeToBuyWithoutFee(pSymbol, pAvailable / pPrice);
+                  return enough;
             }
             internal virtual string GetSymbolToBuy(string pSymbol)
             {
