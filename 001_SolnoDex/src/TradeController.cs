@@ -11,6 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -56,6 +57,8 @@ namespace SolnoDex
         private readonly List<string> QPsInProcess = new List<string>();
         private readonly List<string> QPsWithPartialExecution = new List<string>();
         private readonly HttpClient httpClient = new HttpClient();
+        // The platform's API requests carry their headers each, so no other request changes them.
+        private readonly HttpClient apiClient = new HttpClient();
         private readonly Dictionary<string, DateTime> dicLastTriesPlaceOrder = new Dictionary<string, DateTime>();
         private bool wsBrireraAuthorized;
         private Dictionary<string, StockAPI> APIs;
@@ -182,6 +185,7 @@ namespace SolnoDex
             if (e.IsText)
             {
                 string qp = null;
+                bool lockTaken = false;
                 string str = e.Data ?? string.Empty;
                 str = str.Trim();
                 try
@@ -244,7 +248,7 @@ namespace SolnoDex
                                         Say("12. " + tickResult.QP + ": minimal amount between both stock-exchanges = " + amountOnExchanges + " (before LockOrderCreation)");
                                         if (!isLockedOrderCreation)
                                         {
-                                            isLockedOrderCreation = true;
+                                            isLockedOrderCreation = lockTaken = true;
                                             decimal boughtVolume = QPItem.Orders.Where(i => i.ExchangeName == tickResult.Left && 
                                                                                             i.QP == tickResult.QP).Sum(i => i.ExecutedVolume);
                                             Say("13. " + tickResult.QP + ": amount already bought before this signal = " + boughtVolume);
@@ -320,7 +324,7 @@ namespace SolnoDex
                                         decimal amountOnExchanges = Math.Min(bidLeft[1], askRight[1]);
                                         if (!isLockedOrderCreation)
                                         {
-                                            isLockedOrderCreation = true;
+                                            isLockedOrderCreation = lockTaken = true;
                                             decimal boughtVolume = QPItem.Orders.Where(i => i.ExchangeName == tickResult.Left && 
                                                                                             i.QP == tickResult.QP).Sum(i => i.ExecutedVolume);
                                             Say("Signal to finish. Volumes on exchanges=" + bidLeft[1] + "&" + askRight[1] + ", volume bought=" + boughtVolume);
@@ -440,7 +444,8 @@ namespace SolnoDex
                 }
                 finally
                 {
-                    isLockedOrderCreation = false;
+                    if (lockTaken)
+                        isLockedOrderCreation = false;
                     lock (lockQPsAreProcessing)
                         if (QPsInProcess.Contains(qp))
                             QPsInProcess.Remove(qp);
@@ -695,7 +700,7 @@ namespace SolnoDex
                         Trade?.SendWAPrices(order.QP);
                         Trade?.SendTradeSummary(order.QP, order.SessionID);
                     }
-                    Say(order.QP + " | " + api.ExchangeName + " | " + e.Volume + " | " + e.Price + " | " + e.OrderID + " | " + e.Data);
+                    Say(order?.QP + " | " + api.ExchangeName + " | " + e.Volume + " | " + e.Price + " | " + e.OrderID + " | " + e.Data);
                     api.BalancesSent = false;
                     string msg = api.ExchangeName + ": order " + e.OrderID + " executed, " + e.Volume + " x " + e.Price;
                     Utils.NotifyIcon.ShowBalloonTip("VALMELIO", msg, BalloonIcon.Info);
@@ -1144,15 +1149,15 @@ namespace SolnoDex
                 if (accessToken.Token != null)
                 {
                     string url = ConfigurationManager.ConnectionStrings[pConfigParamName].ConnectionString;
-                    httpClient.DefaultRequestHeaders.Clear();
-                    httpClient.DefaultRequestHeaders.Add("authorization", accessToken.Token);
-                    httpClient.DefaultRequestHeaders.Add("user-agent", UserAgent());
-                    httpClient.DefaultRequestHeaders.Add("X-App-ID", Utils.GetAppID());
+                    HttpRequestMessage request = new HttpRequestMessage(pBody == null ? HttpMethod.Get : HttpMethod.Post, url);
+                    request.Headers.Add("authorization", accessToken.Token);
+                    request.Headers.Add("user-agent", UserAgent());
+                    request.Headers.Add("X-App-ID", Utils.GetAppID());
                     if (pBody == null)
-                        result.Result = await httpClient.GetStringAsync(url);
+                        result.Result = await (await apiClient.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                     else {
-                        HttpResponseMessage httpResponse = await httpClient.PostAsync(url, 
-                                new StringContent(pBody, Encoding.UTF8, "application/json"));
+                        request.Content = new StringContent(pBody, Encoding.UTF8, "application/json");
+                        HttpResponseMessage httpResponse = await apiClient.SendAsync(request);
                         result.Result = await httpResponse.Content.ReadAsStringAsync();
                     }        
                     if(!result.Result.StartsWith(@"{""success"":false"))
@@ -1239,7 +1244,7 @@ namespace SolnoDex
                     item.API.OnSystemMaintenance += delegate { SendSystemMaintenanceMessage(item.Name); };
                     item.API.OnMessage += delegate(object sender, StockAPI.StringEventArgs e)
                                             {
-                                                e.Data = e.Data.Replace("0.00000000", "");
+                                                e.Data = Regex.Replace(e.Data, @"\b0\.00000000\b", "");
                                                 OnMessage?.Invoke(item, e);
                                             };
                     // ReSharper disable twice RedundantDelegateCreation
@@ -1267,8 +1272,8 @@ namespace SolnoDex
                         pWS.Log.File = Utils.GetLogFile(DateTime.Today);
                         pWS.Log.Level = WebSocketSharp.LogLevel.Info;
                         pWS.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
-                        pWS.CloseAsync();
-                        pWS.ConnectAsync();
+                        pWS.Close();
+                        pWS.Connect();
                         Say(pWS.Url + ": " + pWS.IsAlive);
                         if (!pWS.IsAlive)
                             CreateBackendConnection();
@@ -1503,6 +1508,7 @@ namespace SolnoDex
         public void Dispose()
         {
             httpClient?.Dispose();
+            apiClient?.Dispose();
             DisposeWS(wsBackend);
             DisposeWS(wsBrirera);
             GC.SuppressFinalize(this);

@@ -47,7 +47,7 @@ namespace SolnoDex.Tests
                 string path = req.RequestUri.AbsolutePath;
                 Requests.Add("BTSP " + path);
                 if (path.StartsWith("/api/v2/balance"))
-                    return "{\"btc_available\":\"2\",\"btc_reserved\":\"0\",\"usdt_available\":\"500\",\"usdt_reserved\":\"0\"}";
+                    return "{\"btc_available\":\"2\",\"btc_reserved\":\"0\",\"usdt_available\":\"1000\",\"usdt_reserved\":\"0\"}";
                 if (path.StartsWith("/api/v2/buy/") || path.StartsWith("/api/v2/sell/"))
                     return "{\"id\":\"" + ++orderID + "\",\"price\":\"50000\",\"amount\":\"0.01\"}";
                 return "[]";
@@ -110,6 +110,31 @@ namespace SolnoDex.Tests
             Assert.Equal(4, QPItem.Orders.Count);
             Assert.Equal(new[] { -0.01M, 0.01M }, QPItem.Orders.Skip(2).OrderBy(i => i.ExchangeName).Select(i => i.OriginalVolume));
             Assert.Single(QPItem.Orders.Select(i => i.SessionID).Distinct());
+        }
+
+        [Fact]
+        public void SpreadSignalLeavesTheOrderLockThatAnotherRoutineHolds()
+        {
+            SetField(TradeController.Trade, "isLockedOrderCreation", true);
+            try
+            {
+                Spread(0.8M, 0.1M);
+                Assert.True((bool)typeof(TradeController).GetField("isLockedOrderCreation", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TradeController.Trade));
+            }
+            finally
+            {
+                SetField(TradeController.Trade, "isLockedOrderCreation", false);
+            }
+        }
+
+        [Fact]
+        public void BuyingBackIsCheckedAgainstTheQuoteBalance()
+        {
+            StockAPI binance = Exchange("BNNC").API;
+
+            Assert.False(binance.BalanceIsEnoughToBuy("BTC_USDT", 0.3M, 50000, out decimal available));
+            Assert.Equal(0.2M, available);
+            Assert.True(binance.BalanceIsEnoughToBuy("BTC_USDT", 0.1M, 50000, out _));
         }
 
         [Fact]
