@@ -329,7 +329,7 @@ namespace SolnoDex
                         }
                         string err = "!!! NOT ENOUGH SPACE ON " + disk;
                         log.Error(err);
-                        NotifyIcon.ShowBalloonTip("Saving", err, BalloonIcon.Error);
+                        NotifyIcon?.ShowBalloonTip("Saving", err, BalloonIcon.Error);
                     }
                     // Any attempt that gets this far ends the loop, including the low-space path.
                     break;
@@ -452,6 +452,8 @@ namespace SolnoDex
                     catch
                     {
                     }
+                    // The next attempt reads the file again rather than the same cached bytes.
+                    settingsFileBytes = null;
                     System.Threading.Thread.Sleep(100 + 20 * i);
                 }
                 try

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace SolnoDex.Tests
@@ -33,6 +34,17 @@ namespace SolnoDex.Tests
             typeof(Utils).GetField("settingsFileBytes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 
             Assert.Equal("new", Utils.LoadSettings()["orders"]);
+        }
+
+        [Fact]
+        public void CachedBytesThatCantBeReadAreReadAgainFromTheFile()
+        {
+            Utils.SaveDic(new Dictionary<string, string> { ["orders"] = "saved" }, false);
+            string newestBackup = Directory.GetFiles(Path.GetDirectoryName(SettingsFile), "*.cfg_*").Max();
+            typeof(Utils).GetField("settingsFileBytes", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, new byte[] { 1, 2, 3 });
+
+            Assert.Equal("saved", Utils.LoadSettings()["orders"]);
+            Assert.True(File.Exists(newestBackup));
         }
     }
 }
