@@ -57,19 +57,19 @@ namespace SolnoDex.Views
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
             // Clears the view first so a date with no log shows blank, not the previous day.
+            // Read-only has to be switched off while the text is changed and turned back on
+            // afterwards.
+            scLog.ReadOnly = false;
             scLog.Text = "";
             if(dtpLogDate.SelectedDate.HasValue)
             {
                 string file = Utils.GetLogFile(dtpLogDate.SelectedDate.Value);
                 if (File.Exists(file))
                 {
-                    // Read-only has to be switched off while the text is loaded and turned back on
-                    // afterwards.
-                    scLog.ReadOnly = false;
                     scLog.Text = File.ReadAllText(file, Encoding.Default);
-                    scLog.ReadOnly = true;
                 }
             }
+            scLog.ReadOnly = true;
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace SolnoDex.Views
                     string logsTempFolder = Utils.GetAppDataDir() + @"zip\";
                     // The folder is deleted after zipping and rebuilt on each run, so the archive
                     // holds only this range's logs. If a copy fails, the files already copied stay
-                    // behind and go into the next archive.
+                    // behind and go into the next archive; a day copied again overwrites its file.
                     Directory.CreateDirectory(logsTempFolder);
                     DateTime curr = dtpLogDateStart.SelectedDate.Value;
                     // Only the end date's day part is kept and one day is added, so the loop runs
@@ -108,7 +108,7 @@ namespace SolnoDex.Views
                         string file = Utils.GetLogFile(curr);
                         if (File.Exists(file))
                         {
-                            File.Copy(file, logsTempFolder + Path.GetFileName(file));
+                            File.Copy(file, logsTempFolder + Path.GetFileName(file), true);
                         }
                         curr = curr.AddDays(1);
                     }
