@@ -24,29 +24,30 @@ namespace SolnoDex
         }
 
         /// <summary>
-        /// Writes compact JSON with the invariant culture. Tries twice, 50 ms apart, and returns
-        /// whatever text the builder holds afterwards.
+        /// Writes compact JSON with the invariant culture. Tries twice, 50 ms apart, each time on
+        /// an empty builder and a new writer; the second failure is thrown to the caller.
         /// </summary>
         internal static string Serialize(object pObject)
         {
             var YourSerializer = JsonSerializer.Create();
             StringBuilder sb = new StringBuilder(256);
-            using (JsonTextWriter jw = new JsonTextWriterOptimized(new StringWriter(sb, CultureInfo.InvariantCulture)))
+            for (int i = 0; i < 2; i++)
             {
-                jw.Formatting = Formatting.None;
-                for (int i = 0; i < 2; i++)
+                sb.Clear();
+                using (JsonTextWriter jw = new JsonTextWriterOptimized(new StringWriter(sb, CultureInfo.InvariantCulture)))
                 {
+                    jw.Formatting = Formatting.None;
                     try
                     {
                         // The break skips the pause once serialization succeeds.
                         YourSerializer.Serialize(jw, pObject);
                         break;
                     }
-                    catch
+                    catch when (i == 0)
                     {
                     }
-                    Thread.Sleep(50);
                 }
+                Thread.Sleep(50);
             }
             return sb.ToString();
         }
