@@ -85,22 +85,22 @@ namespace setsynctime
                 StartService("W32Time");
 
                 Console.WriteLine("w32tm /register");
-                Process.Start("w32tm", @"/register").WaitForExit();
+                using (Process p = Process.Start("w32tm", @"/register")) p.WaitForExit();
 
                 Console.WriteLine("Starting W32Time service...");
                 StartService("W32Time");
 
                 Console.WriteLine("w32tm /config /syncfromflags:manual /manualpeerlist:time.windows.com");
-                Process.Start("w32tm", @"/config /syncfromflags:manual /manualpeerlist:time.windows.com").WaitForExit();
+                using (Process p = Process.Start("w32tm", @"/config /syncfromflags:manual /manualpeerlist:time.windows.com")) p.WaitForExit();
 
                 Console.WriteLine("w32tm /config /update");
-                Process.Start("w32tm", @"/config /update").WaitForExit();
+                using (Process p = Process.Start("w32tm", @"/config /update")) p.WaitForExit();
 
                 Console.WriteLine("w32tm /resync");
-                Process.Start("w32tm", @"/resync").WaitForExit();
+                using (Process p = Process.Start("w32tm", @"/resync")) p.WaitForExit();
 
                 Console.WriteLine("w32tm /resync");
-                Process.Start("w32tm", @"/resync");
+                Process.Start("w32tm", @"/resync").Dispose();
             }
             catch (Exception e)
             {
@@ -130,7 +130,7 @@ namespace setsynctime
                             {
                                 Console.WriteLine(DateTime.Now.ToString() + ": " + pUnix);
 
-                                if (long.TryParse(pUnix, out long UnixTimeRes))
+                                if (long.TryParse(pUnix, out long UnixTimeRes) && UnixTimeRes >= DateTimeOffset.MinValue.ToUnixTimeMilliseconds() && UnixTimeRes <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
                                 {
                                     DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(UnixTimeRes).UtcDateTime;
                                     Console.WriteLine(DateTime.Now.ToString() + ": " + dt.ToString());
