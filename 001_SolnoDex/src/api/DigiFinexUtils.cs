@@ -36,7 +36,7 @@ namespace SolnoDex.api
 
         private byte[] GetHashSHA256(string pContent)
         {
-            var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(Secret));
+            using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(Secret));
             byte[] messageBytes = Encoding.UTF8.GetBytes(pContent);
             return hmac.ComputeHash(messageBytes);
         }
@@ -47,7 +47,7 @@ namespace SolnoDex.api
             {
                 return Convert.ToBase64String(GetHashSHA256(pContent));
             }
-            catch { }
+            catch (Exception ex) { SayError(ex, "CreateSignatureWS"); }
             return "";
         }
 
@@ -57,7 +57,7 @@ namespace SolnoDex.api
             {
                 return BitConverter.ToString(GetHashSHA256(pContent)).Replace("-", "").ToLower();
             }
-            catch { }
+            catch (Exception ex) { SayError(ex, "CreateSignatureRest"); }
             return "";
         }
 
@@ -308,15 +308,16 @@ namespace SolnoDex.api
                 Say(data);
                 if (!string.IsNullOrEmpty(data))
                 {
-                    // Any message whose text contains the auth request id anywhere is treated as
-                    // the auth reply. The match is on a substring, not on the parsed id field.
-                    if (data.Contains(WS_ID_AUTH))
+                    // Only the reply whose "id" field is the auth request id is the auth reply.
+                    // The same digits inside a price or time elsewhere in a message do not match.
+                    if ((string)JObject.Parse(data)["id"] == WS_ID_AUTH)
                     {
                         // A new auth reply empties the live balance cache. The balances that
                         // follow come from the balance.subscribe request sent below, or from the
                         // REST fallback in BalanceIsEnough.
                         BalancesSent = false;
-                        balances.Clear();
+                        lock (lockBalances)
+                            balances.Clear();
                         // The result comes only from a "success" substring. On failure the socket
                         // is closed, so the next IsAlive call reconnects and authenticates again.
                         Connected = data.Contains("success");
@@ -459,16 +460,17 @@ namespace SolnoDex.api
             pAvailable = 0;
             // Maps the currency name, so "USD" becomes "USDT", before the cache lookup.
             string p = pSymbol == "USD" ? "USDT" : pSymbol;
-            if (balances.ContainsKey(p))
-                pAvailable = balances[p];
-            else
+            bool cached;
+            lock (lockBalances)
+                cached = balances.TryGetValue(p, out pAvailable);
+            if (!cached)
             {
                 // A cache miss falls back to the REST balance request and throws if that request
                 // fails. The available amount must be strictly greater than the volume needed.
                 if (GetBalances())
                 {
-                    if (balances.ContainsKey(p))
-                        pAvailable = balances[p];
+                    lock (lockBalances)
+                        balances.TryGetValue(p, out pAvailable);
                 }
                 else
                     throw new Exception("BalanceIsEnoughError");
@@ -561,19 +563,19 @@ namespace SolnoDex.api
                             historySent = DateTime.Now;
                             try
                             {
-                                // Only deposits with state 3 are reported. A repeated hash throws
-                                // on Add, and that list stays null.
+                                // Only deposits with state 3 are reported. A repeated hash keeps
+                                // one entry.
                                 var transfers = JsonConvert.DeserializeObject<TransferHistory[]>(toke.ToString()).Where(x => x.Status == 3);
                                 int count = transfers.Count();
                                 if (count > 0)
                                 {
                                     var depos = new Dictionary<string, HistoryItem>(count);
                                     foreach (var item in transfers)
-                                        depos.Add(item.TxId, new HistoryItem { amount = item.Amount, symbol = item.Asset, createdAt = item.CreatedAt, type = "deposit" });
+                                        depos[item.TxId] = new HistoryItem { amount = item.Amount, symbol = item.Asset, createdAt = item.CreatedAt, type = "deposit" };
                                     ret[0] = JsonSerialize.Serialize(depos);
                                 }
                             }
-                            catch { }
+                            catch (Exception ex) { SayError(ex, "GetDepositsWithdrawals"); }
                         }
                     }
                     json = GetRequest("withdraw/history", "").GetAwaiter().GetResult();
@@ -592,11 +594,11 @@ namespace SolnoDex.api
                                 {
                                     var depos = new Dictionary<string, HistoryItem>(count);
                                     foreach (var item in transfers)
-                                        depos.Add(item.TxId, new HistoryItem { amount = item.Amount, symbol = item.Asset, createdAt = item.CreatedAt, type = "withdrawal" });
+                                        depos[item.TxId] = new HistoryItem { amount = item.Amount, symbol = item.Asset, createdAt = item.CreatedAt, type = "withdrawal" };
                                     ret[1] = JsonSerialize.Serialize(depos);
                                 }
                             }
-                            catch { }
+                            catch (Exception ex) { SayError(ex, "GetDepositsWithdrawals"); }
                         }
                     }
                     return ret;

@@ -1,10 +1,14 @@
 using SolnoDex.api;
 using SolnoDex.models;
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using WebSocketSharp;
 using Xunit;
 
 namespace SolnoDex.Tests
@@ -64,6 +68,32 @@ namespace SolnoDex.Tests
             // The left exchange's buy check asks for the quote coin, GetSymbolToBuy("BTC_USDT").
             Assert.True(api.BalanceIsEnough(api.GetSymbolToBuy("BTC_USDT"), 500M, out decimal available));
             Assert.Equal(1000M, available);
+        }
+
+        /// <summary>
+        /// A balance push whose amount holds the auth request id's digits updates the balance; only
+        /// the reply with that id is taken as the auth reply.
+        /// </summary>
+        [Fact]
+        public void SocketAuthReplyMatchedById()
+        {
+            Balance.Currencies.Add("USDT");
+            var api = new DigiFinexUtils();
+            SetField(api, "hh", Client("https://api.example/v3/", req => ""));
+            Action<string> receive = text =>
+            {
+                var packed = new MemoryStream();
+                packed.Write(new byte[] { 0x78, 0x9C }, 0, 2);
+                using (var deflate = new DeflateStream(packed, CompressionMode.Compress, true))
+                    deflate.Write(Encoding.UTF8.GetBytes(text), 0, Encoding.UTF8.GetByteCount(text));
+                var message = Activator.CreateInstance(typeof(MessageEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { false, false, packed.ToArray() }, null);
+                typeof(DigiFinexUtils).GetMethod("Ws_OnMessage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(api, new[] { null, message });
+            };
+            receive("{\"method\":\"balance.update\",\"params\":[{\"currency\":\"USDT\",\"free\":1231.5,\"total\":1231.5}],\"id\":null}");
+            Assert.True(api.BalanceIsEnough("USDT", 1000M, out decimal available));
+            Assert.Equal(1231.5M, available);
+            receive("{\"error\":null,\"result\":{\"status\":\"success\"},\"id\":1231}");
+            Assert.True(api.Connected);
         }
     }
 }
