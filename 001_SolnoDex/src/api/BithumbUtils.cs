@@ -96,9 +96,11 @@ namespace SolnoDex.api
 
         byte[] GetHashSHA256(string pContent)
         {
-            HMACSHA256 myhmacsha512 = new HMACSHA256(Encoding.UTF8.GetBytes(Secret));
-            byte[] byteArray = Encoding.UTF8.GetBytes(pContent);
-            return myhmacsha512.ComputeHash(byteArray);
+            using (HMACSHA256 myhmacsha512 = new HMACSHA256(Encoding.UTF8.GetBytes(Secret)))
+            {
+                byte[] byteArray = Encoding.UTF8.GetBytes(pContent);
+                return myhmacsha512.ComputeHash(byteArray);
+            }
         }
 
         /// <summary>
@@ -467,9 +469,9 @@ namespace SolnoDex.api
                                     {
                                         newVolumeFeeMultiplier = 1m - order.Fee / order.ExecutedQty;
                                     }
-                                    // The multiplier is replaced only when the new value falls
-                                    // strictly between 0 and 0.1.
-                                    if(newVolumeFeeMultiplier < 0.1m && newVolumeFeeMultiplier > 0)
+                                    // The multiplier is replaced only when the fee it stands for
+                                    // falls strictly between 0 and 0.1, so 0.999 is taken.
+                                    if(1m - newVolumeFeeMultiplier < 0.1m && 1m - newVolumeFeeMultiplier > 0)
                                     {
                                         volumeFeeMultiplier = newVolumeFeeMultiplier;
                                     }
@@ -715,7 +717,7 @@ namespace SolnoDex.api
                                         // The MD5 of TxId plus timestamp gives the key. Duplicate
                                         // pairs make Add throw, which empties that slot through
                                         // the catch.
-                                        foreach (var one in withdrawals) transfers.Add(ComputeMd5(one.TxId.ToString()+one.Timestamp), new HistoryItem() { amount = one.Amount, symbol = one.Asset, createdAt = one.CreatedAt, type = transferType });
+                                        foreach (var one in withdrawals) transfers.Add(ComputeMd5(one.TxId+one.Timestamp), new HistoryItem() { amount = one.Amount, symbol = one.Asset, createdAt = one.CreatedAt, type = transferType });
                                         result[loop] = JsonSerialize.Serialize(transfers);
                                     }
                                 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -89,6 +90,21 @@ namespace SolnoDex.Tests
             {
                 StockAPI.Instruments = null;
             }
+        }
+
+        /// <summary>
+        /// A dealt buy whose fee is 0.2 percent of its quantity sets the fee multiplier to 0.998.
+        /// </summary>
+        [Fact]
+        public void DealtOrderSetsTheFeeMultiplier()
+        {
+            var api = new BithumbUtils();
+            string fill = "{\"code\":\"00007\",\"topic\":\"ORDER\",\"data\":{\"oId\":\"1\",\"symbol\":\"BTC-USDT\",\"side\":\"buy\",\"status\":\"fullDealt\"," +
+                          "\"dealPrice\":\"50000\",\"dealQuantity\":\"0.1\",\"dealVolume\":\"5000\",\"fee\":\"0.0002\",\"feeType\":\"BTC\"}}";
+            var message = Activator.CreateInstance(typeof(WebSocketSharp.MessageEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] { true, false, Encoding.UTF8.GetBytes(fill) }, null);
+            typeof(BithumbUtils).GetMethod("Ws_OnMessage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(api, new[] { null, message });
+            Assert.Equal(0.998M, api.GetVolumeToBuyWithoutFee("BTC_USDT", 1M));
         }
 
         /// <summary>
