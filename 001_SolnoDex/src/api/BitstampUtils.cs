@@ -199,7 +199,7 @@ namespace SolnoDex.api
             {
                 var bytes = Encoding.UTF8.GetBytes(secret);
                 var actual = Encoding.UTF8.GetBytes(queryString);
-                var hmacshA256 = new HMACSHA256(bytes);
+                using (var hmacshA256 = new HMACSHA256(bytes))
                 // Output is lowercase hex of the HMAC-SHA256 digest, with no dashes. Any failure
                 // yields an empty signature.
                 return BitConverter.ToString(hmacshA256.ComputeHash(actual)).Replace("-", "").ToLower();
@@ -222,10 +222,10 @@ namespace SolnoDex.api
             // into the signed text and the X-Auth-Timestamp header.
             var str3 = ((long) (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
             var str4 = "v2";
-            // The signed text joins auth value, method, host, path, content type, nonce,
-            // timestamp, version and body in this exact order. Any change here or in the header
-            // values makes the signature fail.
-            var queryString = str1 + "POST" + httpClient.BaseAddress.Host + queryParams + str2 + uuid4 + str3 + str4 +
+            // The signed text joins auth value, method, host, path, content type (only when there
+            // is a body), nonce, timestamp, version and body in this exact order. Any change here
+            // or in the header values makes the signature fail.
+            var queryString = str1 + "POST" + httpClient.BaseAddress.Host + queryParams + (pParameters != null ? str2 : "") + uuid4 + str3 + str4 +
                               pParameters;
             // Headers live on the shared client, so they are cleared and set again for every
             // request. This keeps old nonces and signatures from being sent twice.
@@ -236,8 +236,8 @@ namespace SolnoDex.api
             httpClient.DefaultRequestHeaders.Add("X-Auth-Timestamp", str3);
             httpClient.DefaultRequestHeaders.Add("X-Auth-Version", str4);
             StringContent stringContent = null;
-            // A null parameter string posts no body. The signed text then has nothing appended
-            // after the version.
+            // A null parameter string posts no body and no content type. The signed text then has
+            // no content type and nothing appended after the version.
             if (pParameters != null)
             {
                 stringContent = new StringContent(pParameters);
@@ -315,7 +315,8 @@ namespace SolnoDex.api
         {
             if (CanGetHistory())
             {
-                var jarray = JArray.Parse(PostRequest("user_transactions", "limit=1000").GetAwaiter().GetResult());
+                var response = PostRequest("user_transactions", "limit=1000").GetAwaiter().GetResult();
+                var jarray = response.TrimStart().StartsWith("[") ? JArray.Parse(response) : null;
                 if (jarray != null && jarray.Count() > 0)
                 {
                     var source = new Dictionary<string, HistoryItem>();
@@ -454,7 +455,7 @@ namespace SolnoDex.api
                 if (result != null && !result.Contains("status\": \"error\", \"reason"))
                 {
                     var source = JsonConvert.DeserializeObject<Dictionary<string, decimal>>(result).Where(x =>
-                        !x.Key.Contains("balance") && Balance.Currencies.Contains(x.Key.ToUpper().Substring(0, 3)));
+                        !x.Key.Contains("balance") && Balance.Currencies.Contains(x.Key.Split('_')[0].ToUpper()));
                     if (source != null && source.Count() > 0)
                     {
                         Connected = true;

@@ -16,7 +16,7 @@ namespace SolnoDex.Tests
         public void BalancesSellAndExecution()
         {
             const string qp = "BNNC_BTSP-BTC_USD";
-            Balance.Currencies.AddRange(new[] { "BTC", "USD" });
+            Balance.Currencies.AddRange(new[] { "BTC", "USD", "LINK" });
             // The platform names the exchange's instruments; the adapter's requests use them.
             StockAPI.Instruments = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>
             {
@@ -33,7 +33,7 @@ namespace SolnoDex.Tests
                     {
                         case "/api/v2/balance/":
                             return "{\"btc_available\":\"0.50000000\",\"btc_reserved\":\"0.10000000\",\"btc_balance\":\"0.60000000\"," +
-                                   "\"usd_available\":\"1000.00\",\"usd_reserved\":\"0.00\",\"usd_balance\":\"1000.00\",\"btcusd_fee\":\"0.500\"}";
+                                   "\"usd_available\":\"1000.00\",\"usd_reserved\":\"0.00\",\"usd_balance\":\"1000.00\",\"btcusd_fee\":\"0.500\",\"link_available\":\"20.00\"}";
                         case "/api/v2/sell/btcusd/":
                             return "{\"id\":\"1234\",\"datetime\":\"2024-01-01 00:00:00\",\"type\":\"1\",\"price\":\"60000\",\"amount\":\"0.01\"}";
                         case "/api/v2/order_status/":
@@ -48,7 +48,11 @@ namespace SolnoDex.Tests
                 Assert.True(api.GetBalances());
                 BalanceElements2 assets = Balance.Assets["BTSP"];
                 Assert.Equal((0.5m, 0.1m), (assets.balances["BTC"].free, assets.balances["BTC"].locked));
-                Assert.Equal(1000m, assets.balances["USD"].free);
+                Assert.Equal((1000m, 20m), (assets.balances["USD"].free, assets.balances["LINK"].free));
+                // Without a body the content type is left out of the signed text.
+                (HttpRequestMessage balance, _) = sent.Single();
+                Assert.Equal(Hmac("BITSTAMP keyPOSTwww.bitstamp.net/api/v2/balance/" + balance.Headers.GetValues("X-Auth-Nonce").Single() +
+                                  balance.Headers.GetValues("X-Auth-Timestamp").Single() + "v2"), balance.Headers.GetValues("X-Auth-Signature").Single());
 
                 Assert.Equal("1234", api.Sell(qp, 0.01m, 60000m));
                 (HttpRequestMessage order, string body) = sent.Last();
@@ -56,9 +60,7 @@ namespace SolnoDex.Tests
                 // Signed text: auth, method, host, path, content type, nonce, timestamp, version, body.
                 string signed = "BITSTAMP key" + "POST" + "www.bitstamp.net" + "/api/v2/sell/btcusd/" + "application/x-www-form-urlencoded" +
                                 order.Headers.GetValues("X-Auth-Nonce").Single() + order.Headers.GetValues("X-Auth-Timestamp").Single() + "v2" + body;
-                using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes("secret")))
-                    Assert.Equal(BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(signed))).Replace("-", "").ToLower(),
-                                 order.Headers.GetValues("X-Auth-Signature").Single());
+                Assert.Equal(Hmac(signed), order.Headers.GetValues("X-Auth-Signature").Single());
                 Assert.Equal("BITSTAMP key", order.Headers.GetValues("X-Auth").Single());
                 QPItem sold = QPItem.Orders.Single(o => o.OrderID == "1234");
                 Assert.Equal(("BTSP", qp, -0.01m), (sold.ExchangeName, sold.QP, sold.OriginalVolume));
@@ -71,6 +73,12 @@ namespace SolnoDex.Tests
             {
                 StockAPI.Instruments = null;
             }
+        }
+
+        private static string Hmac(string pText)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes("secret")))
+                return BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(pText))).Replace("-", "").ToLower();
         }
     }
 }
