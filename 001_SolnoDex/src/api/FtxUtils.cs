@@ -147,7 +147,7 @@ namespace SolnoDex.api {
             }
             // If the market info request fails, pAvailable stays at 0 and any positive need
             // returns false.
-            return pNeededVolume < pAvailable;
+            return pNeededVolume <= pAvailable;
         }
 
         internal override bool GetBalances() {
@@ -577,7 +577,7 @@ namespace SolnoDex.api {
         private void AddDWItem(Dictionary<string, HistoryItem> pDictionary, DWItem pEntry, string pType) {
             // The key is an MD5 of txid plus time. A duplicate pair throws inside Add, and the
             // catch in GetDepositsWithdrawals then drops that whole list.
-            pDictionary.Add(ComputeMd5(pEntry.Id.ToString() + pEntry.Timestamp), new HistoryItem() { amount = pEntry.Amount, symbol = pEntry.Currency, createdAt = pEntry.Timestamp, type = pType });
+            pDictionary.Add(ComputeMd5(pEntry.Id + pEntry.Timestamp), new HistoryItem() { amount = pEntry.Amount, symbol = pEntry.Currency, createdAt = pEntry.Timestamp, type = pType });
         }
 
         public override string[] GetDepositsWithdrawals() {

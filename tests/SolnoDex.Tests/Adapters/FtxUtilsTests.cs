@@ -67,5 +67,22 @@ namespace SolnoDex.Tests
             Assert.Equal(-0.01M, api.OrderExecution(order));
             Assert.Equal(30010.5M, order.Price);
         }
+
+        /// <summary>
+        /// A completed deposit without a transaction id, such as an internal transfer, is listed.
+        /// </summary>
+        [Fact]
+        public void DepositWithoutTxidIsListed()
+        {
+            var api = new FtxUtils { Apikey = "key" };
+            api.Secret = "secret";
+            api.Connected = true;
+            SetField(api, "hh", Client("https://api.example/api/", req => req.RequestUri.AbsolutePath == "/api/wallet/deposits"
+                ? "{\"success\":true,\"result\":[{\"coin\":\"USD\",\"size\":100,\"status\":\"complete\",\"time\":\"2024-01-01T00:00:00+00:00\",\"txid\":null}]}"
+                : "{\"success\":true,\"result\":[]}"));
+
+            string[] history = api.GetDepositsWithdrawals();
+            Assert.Contains("\"amount\":100", Assert.IsType<string[]>(history)[0]);
+        }
     }
 }
