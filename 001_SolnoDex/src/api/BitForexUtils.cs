@@ -144,7 +144,7 @@ namespace SolnoDex.api
                 byte[] key = Encoding.UTF8.GetBytes(secret);
                 byte[] data = Encoding.UTF8.GetBytes(queryString);
 
-                HMACSHA256 mac = new HMACSHA256(key);
+                using (HMACSHA256 mac = new HMACSHA256(key))
                 // This produces a lowercase hex HMAC-SHA256 digest. On failure it returns an empty
                 // string, and the request is still sent.
                 return BitConverter.ToString(mac.ComputeHash(data)).Replace("-", "").ToLower();
