@@ -23,6 +23,7 @@ internal class BybitUtils : StockAPI {
         private ExchangeInfo[] exchangeInfo;
         private WebSocket ws;
         private DateTime lastHB = DateTime.MinValue;
+        private volatile int pingLoops;
         private static readonly NLog.Logger log = LogManager.GetCurrentClassLogger();
 
         internal override bool SupportsSecretEncryption { get => true; }
@@ -312,10 +313,10 @@ internal class BybitUtils : StockAPI {
             return string.Empty;
         }
         private void AddDWItem(Dictionary<string, HistoryItem> pDictionary, DWItem pEntry, string pTimestamp, string pType) {
-            // The key is an MD5 of the id plus time, and Dictionary.Add throws if the same key is
-            // added twice.
-            pDictionary.Add(ComputeMd5(pEntry.Id.ToString() + pTimestamp),
-                 new HistoryItem { amount = pEntry.Amount, symbol = pEntry.Currency, createdAt = pTimestamp, type = pType });
+            // The key is an MD5 of the id plus time, so a record seen again, as a USDT record is in
+            // both deposit passes, replaces its first entry.
+            pDictionary[ComputeMd5(pEntry.Id.ToString() + pTimestamp)] =
+                 new HistoryItem { amount = pEntry.Amount, symbol = pEntry.Currency, createdAt = pTimestamp, type = pType };
         }
         private string GetFirstUserNameChar() {
             return UserInfo.User?.NickName?.Substring(0, 1);
@@ -491,11 +492,12 @@ internal class BybitUtils : StockAPI {
                             var msg = "{\"op\": \"auth\", \"args\": [\"" + Apikey + "\", \"" + tmpStr.ToString() + "\", \"" + CreateSignature("GET/realtime" + tmpStr.ToString()) + "\"]}";
                             ws.Send(msg);
 
-                            // The ping loop runs only while this socket is alive, so every
-                            // reconnect starts a new loop. Pings wait for a successful auth reply,
+                            // The ping loop runs only while this socket is alive and no reconnect
+                            // has started a newer loop. Pings wait for a successful auth reply,
                             // then go out every 27 s.
+                            var loop = ++pingLoops;
                             Task.Factory.StartNew(() => {
-                                while (ws.IsAlive) {
+                                while (ws.IsAlive && loop == pingLoops) {
                                     if (isAuthorized) {
                                         try
                                         {

@@ -84,6 +84,21 @@ namespace SolnoDex.Tests
             }
         }
 
+        /// <summary>
+        /// A USDT deposit comes back in both the all-coins and the USDT-only fund records and is
+        /// still published among the deposits.
+        /// </summary>
+        [Fact]
+        public void DepositSeenInBothPassesIsPublished()
+        {
+            var api = new BybitUtils { Apikey = "key", Secret = "secret", Connected = true };
+            SetField(api, "hh", Client("https://api.example/", req => req.RequestUri.AbsolutePath == "/v2/private/wallet/fund/records"
+                ? "{\"ret_code\":0,\"ret_msg\":\"OK\",\"result\":{\"data\":[{\"coin\":\"USDT\",\"type\":\"Deposit\",\"amount\":\"10\",\"tx_id\":\"tx1\",\"exec_time\":\"2023-07-01T00:00:00.000Z\"}]}}"
+                : "{\"ret_code\":0,\"ret_msg\":\"OK\",\"result\":{\"data\":[]}}"));
+            string[] result = api.GetDepositsWithdrawals();
+            Assert.Contains("\"symbol\":\"USDT\",\"type\":\"deposit\"", result?[0]);
+        }
+
         private static string Hmac(string pKey, string pText)
         {
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(pKey)))
