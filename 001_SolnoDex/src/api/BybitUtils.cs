@@ -599,6 +599,10 @@ internal class BybitUtils : StockAPI {
             // The check is strict, so an exact match of available and needed counts as not enough.
             return pAvailable > pNeededVolume;
         }
+        internal override bool BalanceIsEnoughToBuy(string pSymbol, decimal pNeededVolume, decimal pPrice, out decimal pAvailable) {
+            // Buying back closes the sell position, whatever the price.
+            return BalanceIsEnoughToBuy(pSymbol, pNeededVolume, out pAvailable);
+        }
         internal override bool BalanceIsEnoughToBuy(string pSymbol, decimal pNeededVolume, out decimal pAvailable) {
             pAvailable = 0.00m;
             Connected = false;
