@@ -2,6 +2,7 @@ using SolnoDex.models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -139,11 +140,18 @@ namespace SolnoDex.api
                 }
                 result = GetRequest("markets");
                 // Only active USDT-quoted markets whose pair appears in this exchange's configured
-                // instruments are kept.
-                exchangeInfo = JsonConvert.DeserializeObject<ExchangeInfo[]>(result).Where(x =>
-                (x.State == "NORMAL") && x.QuoteCcy == "USDT"
-                && Instruments[ExchangeName].Values.Any(y => y.Values.Contains(x.BaseCcy + "_USDT"))
-                ).ToArray();
+                // instruments are kept. A failed or empty answer leaves the previous list in place.
+                try
+                {
+                    exchangeInfo = JsonConvert.DeserializeObject<ExchangeInfo[]>(result).Where(x =>
+                    (x.State == "NORMAL") && x.QuoteCcy == "USDT"
+                    && Instruments[ExchangeName].Values.Any(y => y.Values.Contains(x.BaseCcy + "_USDT"))
+                    ).ToArray();
+                }
+                catch (Exception ex)
+                {
+                    SayError(ex, "GetExchangeInfo");
+                }
             }
         }
         private string GetFirstUserNameChar()
@@ -266,7 +274,8 @@ namespace SolnoDex.api
         }
 
         private WebSocket ws;
-        private readonly Dictionary<string, decimal> balances = new Dictionary<string, decimal>();
+        // Written by the websocket thread and by GetBalances, so it must be safe for both at once.
+        private readonly ConcurrentDictionary<string, decimal> balances = new ConcurrentDictionary<string, decimal>();
         private DateTime lastHB = DateTime.MinValue;
         private void Subscribe()
         {
@@ -392,7 +401,7 @@ namespace SolnoDex.api
 				            }
 				            else
 				            {
-					            balances.Add(item.Asset, item.Free);
+					            balances[item.Asset] = item.Free;
 				            }
 			            }
 		            // Clearing BalancesSent marks the new balances as not yet reported.
@@ -452,10 +461,9 @@ namespace SolnoDex.api
 						            }
 						            else
 						            {
-							            // This return leaves the whole handler, so later items in
-							            // the same message and the lastHB update are skipped as
-							            // well.
-							            return;
+							            // With no known rate this fill is skipped; later items in
+							            // the same message and the lastHB update still run.
+							            continue;
 						            }
 
 						            OnTE?.Invoke(this, new TEEventArgs()
@@ -554,12 +562,11 @@ namespace SolnoDex.api
                         price = pPrice.ToString("F" + filt.Lot_size_filter.PricePrecision, nmbrF);
                         if (pVolume < 0)
                         {
-                            // Sell quantities are truncated, not rounded. The value is formatted
-                            // with one extra digit, then that digit is cut off. With precision 2,
-                            // 1.239 becomes "1.23", while a buy formatted with F2 would become
-                            // "1.24".
-                            volume = foo.ToString("F" + (filt.Lot_size_filter.AmountPrecision + 1), nmbrF);
-                            volume = volume.Substring(0, volume.Length - 1);
+                            // Sell quantities are truncated, not rounded, so the quantity sent never
+                            // exceeds the one asked for, often the whole balance. With precision 2,
+                            // 1.2399 becomes "1.23", while a buy formatted with F2 would become "1.24".
+                            decimal step = (decimal)Math.Pow(10, filt.Lot_size_filter.AmountPrecision);
+                            volume = (Math.Truncate(foo * step) / step).ToString("F" + filt.Lot_size_filter.AmountPrecision, nmbrF);
                         }
                         else
                             volume = foo.ToString("F" + filt.Lot_size_filter.AmountPrecision, nmbrF);
@@ -636,16 +643,17 @@ namespace SolnoDex.api
         {
             if (KeysChanged(pKey, pSecret) || !isAuthorized)
             {
-                // State is reset only when an open socket is being closed. The subscribe call
-                // below then reconnects and re-authenticates.
+                // The signer is rebuilt from the current secret even when the socket is already
+                // closed. The rest of the state is reset only when an open socket is being closed.
+                // The subscribe call below then reconnects and re-authenticates.
+                if (hashMaker != null)
+                    hashMaker.Dispose();
+                hashMaker = null;
                 if (ws != null && ws.IsAlive)
                 {
                     ws.CloseAsync();
                     BalancesSent = false;
                     balances.Clear();
-                    if (hashMaker != null)
-                        hashMaker.Dispose();
-                    hashMaker = null;
                 }
             }
             Subscribe();
@@ -717,10 +725,9 @@ namespace SolnoDex.api
                                         else
                                             localAssets.Add(foo3, new BalanceElements() { free = balance.Free, locked = balance.Locked });
                                         // This map is keyed by the exchange's own asset code,
-                                        // which is why lookups go through XLM2STR first. A
-                                        // repeated asset across accounts would throw here and be
-                                        // caught below.
-                                        balances.Add(balance.Asset, balance.Free);
+                                        // which is why lookups go through XLM2STR first. An asset
+                                        // repeated across accounts is summed, as above.
+                                        balances.AddOrUpdate(balance.Asset, balance.Free, (k, v) => v + balance.Free);
                                     }
                             }
 

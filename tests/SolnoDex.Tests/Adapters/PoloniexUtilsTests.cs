@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using SolnoDex.api;
 using SolnoDex.models;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -76,6 +77,67 @@ namespace SolnoDex.Tests
 
             Assert.Equal(-0.01M, api.OrderExecution(order));
             Assert.Equal(30020M, order.Price);
+        }
+
+        /// <summary>
+        /// An asset held in two accounts is summed; a secret changed while the socket is closed
+        /// signs the next requests; an empty markets answer does not throw out of IsAlive; a sell
+        /// of 1.2399 at quantity scale 2 is cut to 1.23, not rounded to 1.24.
+        /// </summary>
+        [Fact]
+        public void TwoAccountsNewSecretEmptyMarketsAndSellTruncation()
+        {
+            Balance.Currencies.AddRange(new[] { "BTC", "USDT" });
+            var api = new PoloniexUtils { Apikey = "key" };
+            api.Secret = "old";
+            string secret = "old", markets = "", body = null;
+            int badSignatures = 0;
+            SetField(api, "hh", Client("https://api.example/", req =>
+            {
+                string ts = req.Headers.GetValues("signTimestamp").Single();
+                body = req.Content?.ReadAsStringAsync().Result;
+                using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret)))
+                    if (Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(req.Method.Method + "\n" + req.RequestUri.AbsolutePath + "\n"
+                        + (body == null ? "" : "requestBody=" + body + "&") + "signTimestamp=" + ts))) != req.Headers.GetValues("signature").Single())
+                        badSignatures++;
+                switch (req.RequestUri.AbsolutePath)
+                {
+                    case "/accounts/balances":
+                        return "[{\"accountType\":\"SPOT\",\"balances\":[{\"currency\":\"BTC\",\"available\":\"0.5\",\"hold\":\"0.1\"}]},"
+                            + "{\"accountType\":\"FUTURES\",\"balances\":[{\"currency\":\"BTC\",\"available\":\"0.25\",\"hold\":\"0\"}]}]";
+                    case "/markets":
+                        return markets;
+                    case "/orders":
+                        return "{\"clientOrderId\":\"" + JObject.Parse(body)["clientOrderId"] + "\"}";
+                }
+                return "{}";
+            }));
+            Assert.True(api.GetBalances());
+            Assert.Equal(0.75M, Balance.Assets["PLNX"].balances["BTC"].free);
+            Assert.True(api.BalanceIsEnough("BTC", 0.75M, out _));
+
+            api.Secret = "new";
+            secret = "new";
+            SetField(api, "ws", new WebSocketSharp.WebSocket("ws://127.0.0.1:1"));
+            SetField(api, "lastHB", DateTime.Now);
+            StockAPI.Instruments = new Dictionary<string, Dictionary<string, Dictionary<string, string>>>
+            {
+                ["PLNX"] = new Dictionary<string, Dictionary<string, string>> { ["spot"] = new Dictionary<string, string> { ["BTC_USDT"] = "BTC_USDT" } }
+            };
+            try
+            {
+                Assert.True(api.IsAlive("key", api.Secret, null));
+                markets = "[{\"symbol\":\"BTC_USDT\",\"baseCurrencyName\":\"BTC\",\"quoteCurrencyName\":\"USDT\",\"state\":\"NORMAL\","
+                    + "\"symbolTradeLimit\":{\"priceScale\":2,\"quantityScale\":2,\"minQuantity\":\"0.0001\",\"minAmount\":\"1\"}}]";
+                Assert.True(api.IsAlive("key", api.Secret, null));
+                Assert.NotNull(api.Sell("BTSP_PLNX-BTC_USDT", 1.2399M, 30000M));
+                Assert.Equal("1.23", (string)JObject.Parse(body)["quantity"]);
+                Assert.Equal(0, badSignatures);
+            }
+            finally
+            {
+                StockAPI.Instruments = null;
+            }
         }
     }
 }
