@@ -122,7 +122,7 @@ namespace SolnoDex
                     {
                         foreach (string displayName in uninstallKey.GetSubKeyNames())
                         {
-                            RegistryKey displayNameKey = uninstallKey.OpenSubKey(displayName, true);
+                            using RegistryKey displayNameKey = uninstallKey.OpenSubKey(displayName, true);
                             object n = displayNameKey.GetValue("DisplayName");
                             Console.WriteLine(n);
                             // Only an entry whose display name contains this text is changed. The

@@ -315,7 +315,7 @@ internal class BybitUtils : StockAPI {
         private void AddDWItem(Dictionary<string, HistoryItem> pDictionary, DWItem pEntry, string pTimestamp, string pType) {
             // The key is an MD5 of the id plus time, so a record seen again, as a USDT record is in
             // both deposit passes, replaces its first entry.
-            pDictionary[ComputeMd5(pEntry.Id.ToString() + pTimestamp)] =
+            pDictionary[ComputeMd5(pEntry.Id + pTimestamp)] =
                  new HistoryItem { amount = pEntry.Amount, symbol = pEntry.Currency, createdAt = pTimestamp, type = pType };
         }
         private string GetFirstUserNameChar() {

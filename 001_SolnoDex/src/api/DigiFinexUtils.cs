@@ -529,7 +529,7 @@ namespace SolnoDex.api
             // Changed keys close the live socket so that Subscribe reconnects and authenticates
             // with the new keys.
             if (KeysChanged(pKey, pSecret) && ws is object && ws.IsAlive)
-                ws.CloseAsync();
+                ws.Close();
             Subscribe();
             if (ws is object && ws.IsAlive)
             {

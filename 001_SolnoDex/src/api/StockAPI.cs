@@ -126,15 +126,15 @@ namespace SolnoDex.api
                         string toEncrypt = x;
                         byte[] toEncryptArray = Encoding.UTF8.GetBytes(toEncrypt);
                         string key = encrypt;//secret key for encryption
-                        MD5CryptoServiceProvider hashMd5 = new MD5CryptoServiceProvider();
+                        using MD5CryptoServiceProvider hashMd5 = new MD5CryptoServiceProvider();
                         byte[] keyArray = hashMd5.ComputeHash(Encoding.UTF8.GetBytes(key));
-                        TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider
+                        using TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider
                         {
                               Key = keyArray,
                               Mode = CipherMode.ECB,
                               Padding = PaddingMode.PKCS7
                         };
-                        ICryptoTransform cTransform = tdes.CreateEncryptor();
+                        using ICryptoTransform cTransform = tdes.CreateEncryptor();
                         byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
 
                         return Convert.ToBase64String(resultArray, 0, resultArray.Length).ToString();
@@ -179,13 +179,13 @@ namespace SolnoDex.api
                         byte[] toEncryptArray = Convert.FromBase64String(toDecrypt);
 
                         string key = keyai;
-                        MD5CryptoServiceProvider hashMd5 = new MD5CryptoServiceProvider();
+                        using MD5CryptoServiceProvider hashMd5 = new MD5CryptoServiceProvider();
                         byte[] keyArray = hashMd5.ComputeHash(Encoding.UTF8.GetBytes(key));
-                        TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
+                        using TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
                         tdes.Key = keyArray;
                         tdes.Mode = CipherMode.ECB;
                         tdes.Padding = PaddingMode.PKCS7;
-                        ICryptoTransform cTransform = tdes.CreateDecryptor();
+                        using ICryptoTransform cTransform = tdes.CreateDecryptor();
                         byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
 
                         return Encoding.UTF8.GetString(resultArray).ToString();
