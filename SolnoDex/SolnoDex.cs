@@ -20,7 +20,7 @@ namespace SolnoDex.models
         public decimal free;
     }
 
-    internal struct BalanceElements2
+    internal struct ExchangeBalances
     {
         /// <summary>
         /// A struct copy shares this dictionary, so changing an entry through one copy shows

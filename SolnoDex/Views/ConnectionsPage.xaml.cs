@@ -190,11 +190,11 @@ namespace SolnoDex.Views {
                     if (stockExchange.API.SupportsSecretEncryption && !string.IsNullOrWhiteSpace(stockExchange.API.Secret))
                     {
                         string secretString = "ryptCode.Text.ToStrin";
-                        tbxSecretKey.Text = StockAPI.Dencryptus(
+                        tbxSecretKey.Text = StockAPI.Decrypt(
                           stockExchange.API.Secret, stockExchange.Name + "Enc" + secretString + "g()" + stockExchange.ApiKey);
                         if (!string.IsNullOrWhiteSpace(stockExchange.API.PassPhrase))
                         {
-                            tbxPassword.Text = StockAPI.Dencryptus(
+                            tbxPassword.Text = StockAPI.Decrypt(
                               stockExchange.API.PassPhrase, stockExchange.Name + "Enc" + secretString + "()" +
                               stockExchange.ApiKey);
                         }

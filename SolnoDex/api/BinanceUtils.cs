@@ -36,7 +36,7 @@ namespace SolnoDex.api
 
         public BinanceUtils()
         {
-            hh = new HttpClient { BaseAddress = new Uri(API_URL) };
+            client = new HttpClient { BaseAddress = new Uri(API_URL) };
         }
 
         private struct Order
@@ -157,7 +157,7 @@ namespace SolnoDex.api
                 var request = new HttpRequestMessage(pMethod, pPath + (query.Length > 0 ? "?" + query : ""));
                 if (pSigned)
                     request.Headers.Add("X-MBX-APIKEY", Apikey);
-                using (HttpResponseMessage response = await hh.SendAsync(request).ConfigureAwait(false))
+                using (HttpResponseMessage response = await client.SendAsync(request).ConfigureAwait(false))
                 {
                     string result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if (pSigned)
@@ -375,7 +375,7 @@ namespace SolnoDex.api
             Connected = false;
             Dictionary<string, BalanceElements> all = GetAccount();
             if (all != null)
-                Balance.Assets[ExchangeName] = new BalanceElements2
+                Balance.Assets[ExchangeName] = new ExchangeBalances
                 {
                     balances = all.Where(x => Balance.Currencies.Contains(x.Key)).ToDictionary(x => x.Key, x => x.Value),
                     updatedAt = Balance.DateTimeISO()

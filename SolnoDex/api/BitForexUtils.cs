@@ -106,7 +106,7 @@ namespace SolnoDex.api
         {
             try
             {
-                dynamic jObj = JObject.Parse(await (await hh.GetAsync(APIENDPOINT + "market/symbols")).Content.ReadAsStringAsync());
+                dynamic jObj = JObject.Parse(await (await client.GetAsync(APIENDPOINT + "market/symbols")).Content.ReadAsStringAsync());
                 var symbols = JsonConvert.DeserializeObject<ExchangeInfo[]>((jObj.SelectToken("$.data")).ToString());
                 // Only USDT-quoted pairs for currencies known to Balance are kept. Any other
                 // symbol gets no precision or minimum-amount rules.
@@ -125,9 +125,9 @@ namespace SolnoDex.api
             {
                 // The client is created once. Filters are loaded only on that first call, so if
                 // GetExchangeInfo fails they stay null for the life of the instance.
-                if (hh == null)
+                if (client == null)
                 {
-                    hh = new HttpClient { BaseAddress = new Uri("https://api.bitforex.com") };
+                    client = new HttpClient { BaseAddress = new Uri("https://api.bitforex.com") };
                     Filters = await GetExchangeInfo();
                 }
             }
@@ -174,7 +174,7 @@ namespace SolnoDex.api
                 // The signature covers the path and the sorted query exactly as sent, not
                 // including signData itself. Any change to the query after this point would
                 // invalidate it.
-                HttpResponseMessage response = await hh.PostAsync(query + "&signData=" + CreateSignature(query, this.Secret), null);
+                HttpResponseMessage response = await client.PostAsync(query + "&signData=" + CreateSignature(query, this.Secret), null);
                 if (response.IsSuccessStatusCode)
                 {
                     byte[] data = await response.Content.ReadAsByteArrayAsync();
@@ -409,7 +409,7 @@ namespace SolnoDex.api
                     // The stored snapshot is left untouched when no tracked currency appears.
                     if (src.Count > 0)
                     {
-                        models.Balance.Assets[this.ExchangeName] = new models.BalanceElements2
+                        models.Balance.Assets[this.ExchangeName] = new models.ExchangeBalances
                         {
                             balances = src,
                             updatedAt = models.Balance.DateTimeISO()

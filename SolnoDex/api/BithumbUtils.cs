@@ -56,7 +56,7 @@ namespace SolnoDex.api
         {
             try
             {
-                var req = await hh.GetAsync(API_URL + "/spot/config").ConfigureAwait(false);
+                var req = await client.GetAsync(API_URL + "/spot/config").ConfigureAwait(false);
                 var res = await req.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (res.Contains("data") && res.Contains("spotConfig"))
                 {
@@ -125,9 +125,9 @@ namespace SolnoDex.api
         {
             try
             {
-                if (hh == null)
+                if (client == null)
                 {
-                    hh = new HttpClient()
+                    client = new HttpClient()
                     {
                         BaseAddress = new Uri(API_URL)
                     };
@@ -211,7 +211,7 @@ namespace SolnoDex.api
                     ",\"msgNo\":\"1234567890\",\"timestamp\":" + timestamp + ",\"version\":\"V1.0.0\",\"signature\": \"" + CreateSignature(signature) + "\"}");
                 queryBody.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
-                var res = hh.PostAsync(API_URL + pMethod, queryBody).GetAwaiter().GetResult();
+                var res = client.PostAsync(API_URL + pMethod, queryBody).GetAwaiter().GetResult();
                 var result = res.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
                 if (!string.IsNullOrWhiteSpace(result))
@@ -643,7 +643,7 @@ namespace SolnoDex.api
                         foreach (var coin in coins) balances.Add(coin.Asset, new BalanceElements() { free = coin.Free, locked = coin.Frozen });
                         if (balances.Count > 0)
                         {
-                            Balance.Assets[ExchangeName] = new BalanceElements2() { balances = balances, updatedAt = Balance.DateTimeISO() };
+                            Balance.Assets[ExchangeName] = new ExchangeBalances() { balances = balances, updatedAt = Balance.DateTimeISO() };
                             Connected = true;
                         }
                     }

@@ -486,7 +486,7 @@ namespace SolnoDex.api
                         // Assets are replaced only when at least one available or reserved entry
                         // was read.
                         if (dictionary.Count > 0)
-                            Balance.Assets[ExchangeName] = new BalanceElements2
+                            Balance.Assets[ExchangeName] = new ExchangeBalances
                             {
                                 balances = dictionary,
                                 updatedAt = Balance.DateTimeISO()

@@ -120,7 +120,7 @@ internal class BybitUtils : StockAPI {
             public string Side { get; set; }
         }
         public BybitUtils() {
-            hh = new HttpClient
+            client = new HttpClient
             {
                 BaseAddress = new Uri(API_URL)
             };
@@ -214,7 +214,7 @@ internal class BybitUtils : StockAPI {
             sb.Append('i');
             sb.Append('n');
             sb.Append('g');
-            return Dencryptus(Secret, ExchangeName + "En" + sb.ToString() + "()" + Apikey).Trim();
+            return Decrypt(Secret, ExchangeName + "En" + sb.ToString() + "()" + Apikey).Trim();
         }
         private string GetSortedParams(string pParameters) {
             string sign, allParams;
@@ -280,7 +280,7 @@ internal class BybitUtils : StockAPI {
 
                 try {
                     string request = API_URL + pMethod + "?" + GetSortedParams(pParameters);
-                    response = ProcessResponse(hh.GetAsync(request));
+                    response = ProcessResponse(client.GetAsync(request));
                     if (response == "429") {
                         return GetRequest(pMethod, pParameters);
                     }
@@ -299,7 +299,7 @@ internal class BybitUtils : StockAPI {
                     // booleans, which is why reduce_only and close_on_trigger can be sent as JSON
                     // booleans.
                     var json = "{\"" + GetSortedParams(pParameters).Replace("=", "\":\"").Replace("&", "\",\"").Replace("\"true\"", "true").Replace("\"false\"", "false") + "\"}";
-                    var response = ProcessResponse(hh.PostAsync(API_URL + pMethod, new StringContent(json, Encoding.UTF8, "application/json")));
+                    var response = ProcessResponse(client.PostAsync(API_URL + pMethod, new StringContent(json, Encoding.UTF8, "application/json")));
 
                     if (response == "429") {
                         return PostRequest(pMethod, pParameters);
@@ -758,7 +758,7 @@ internal class BybitUtils : StockAPI {
                                 d.Add(key, new BalanceElements { free = GetFreeBalance(tmp, key) });
                             }
                         }
-                        Balance.Assets[ExchangeName] = new BalanceElements2 { balances = d, updatedAt = Balance.DateTimeISO() };
+                        Balance.Assets[ExchangeName] = new ExchangeBalances { balances = d, updatedAt = Balance.DateTimeISO() };
                     }
                     catch (Exception x) {
                         SayError(x, "GetBalances");

@@ -65,9 +65,9 @@ namespace SolnoDex.api
         {
             try
             {
-                if (hh is null)
+                if (client is null)
                 {
-                    hh = new HttpClient
+                    client = new HttpClient
                     {
                         BaseAddress = new Uri(API_URL),
                     };
@@ -88,7 +88,7 @@ namespace SolnoDex.api
         {
             try
             {
-                string json = await (await hh.GetAsync("/v3/trades/symbols")).Content.ReadAsStringAsync();
+                string json = await (await client.GetAsync("/v3/trades/symbols")).Content.ReadAsStringAsync();
                 if (json.Contains("symbol_list"))
                     return JsonConvert.DeserializeObject<ExchangeInfo[]>(JObject.Parse(json).SelectToken("$.symbol_list").ToString())
                         .Where(x => Balance.Currencies.Any(i => x.Symbol == i.ToUpper() + "_USDT")).ToArray();
@@ -135,18 +135,18 @@ namespace SolnoDex.api
 
         private void AddHeaders(string pParameters)
         {
-            if (hh is object)
+            if (client is object)
             {
                 // The shared default headers are rebuilt for each request, so the key, timestamp
                 // and signature match the parameters of that call.
-                hh.DefaultRequestHeaders.Clear();
-                hh.DefaultRequestHeaders.Add("ACCESS-KEY", Apikey);
+                client.DefaultRequestHeaders.Clear();
+                client.DefaultRequestHeaders.Add("ACCESS-KEY", Apikey);
                 // Whole seconds since the Unix epoch in UTC.
-                hh.DefaultRequestHeaders.Add("ACCESS-TIMESTAMP", ((int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString());
+                client.DefaultRequestHeaders.Add("ACCESS-TIMESTAMP", ((int)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds).ToString());
                 // The REST signature is lowercase hex of HMAC-SHA256 over the query or form
                 // string. The socket signature in CreateSignatureWS is Base64 of the same hash.
                 // Both return an empty string if hashing throws.
-                hh.DefaultRequestHeaders.Add("ACCESS-SIGN", CreateSignatureRest(pParameters));
+                client.DefaultRequestHeaders.Add("ACCESS-SIGN", CreateSignatureRest(pParameters));
             }
         }
 
@@ -158,7 +158,7 @@ namespace SolnoDex.api
                 AddHeaders(pContent);
                 // Returns an empty string on an empty body or on failure, so callers must test the
                 // content before parsing.
-                string json = await (await hh.GetAsync(pMethod + (string.IsNullOrWhiteSpace(pContent) ? "" : "?" + pContent))).Content.ReadAsStringAsync();
+                string json = await (await client.GetAsync(pMethod + (string.IsNullOrWhiteSpace(pContent) ? "" : "?" + pContent))).Content.ReadAsStringAsync();
                 if (!string.IsNullOrWhiteSpace(json))
                 {
                     Say("Get " + pMethod + "> " + json.Substring(0, Math.Min(json.Length, 220)));
@@ -180,7 +180,7 @@ namespace SolnoDex.api
                 StringContent c = new StringContent(pParameters);
                 c.Headers.ContentType = new MediaTypeHeaderValue("application/x-www-form-urlencoded");
                 AddHeaders(pParameters);
-                string json = await (await hh.PostAsync(pMethod, c)).Content.ReadAsStringAsync();
+                string json = await (await client.PostAsync(pMethod, c)).Content.ReadAsStringAsync();
                 if (!string.IsNullOrWhiteSpace(json))
                 {
                     Say("Post " + pMethod + "> " + json.Substring(0, Math.Min(json.Length, 220)));
@@ -510,7 +510,7 @@ namespace SolnoDex.api
                         // returned.
                         if (newAssets.Count > 0)
                         {
-                            Balance.Assets[ExchangeName] = new BalanceElements2 { balances = newAssets, updatedAt = Balance.DateTimeISO() };
+                            Balance.Assets[ExchangeName] = new ExchangeBalances { balances = newAssets, updatedAt = Balance.DateTimeISO() };
                             Connected = true;
                         }
                     }

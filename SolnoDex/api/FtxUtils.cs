@@ -58,7 +58,7 @@ namespace SolnoDex.api {
         /// Initializes a new instance of the <see cref="FtxUtils"/> class.
         /// </summary>
         public FtxUtils() {
-            hh = new HttpClient { BaseAddress = new Uri(API_URL) };
+            client = new HttpClient { BaseAddress = new Uri(API_URL) };
         }
 
         #endregion Public constructors
@@ -163,7 +163,7 @@ namespace SolnoDex.api {
                             // borrow-inflated free amount never gives a negative value.
                             resp.Add(b.Currency, new BalanceElements() { free = b.Available, locked = Math.Max(0M, b.Total - b.Available) });
                         }
-                        Balance.Assets[ExchangeName] = new BalanceElements2() { balances = resp, updatedAt = Balance.DateTimeISO() };
+                        Balance.Assets[ExchangeName] = new ExchangeBalances() { balances = resp, updatedAt = Balance.DateTimeISO() };
                         Connected = true;
                     }
                 }
@@ -282,7 +282,7 @@ namespace SolnoDex.api {
             sb.Append('d'); sb.Append('e'); sb.Append('.'); sb.Append('T'); sb.Append('e'); sb.Append('x'); sb.Append('t');
             sb.Append('.'); sb.Append('T'); sb.Append('o'); sb.Append('S'); sb.Append('t'); sb.Append('r'); sb.Append('i');
             sb.Append('n'); sb.Append('g');
-            return StockAPI.Dencryptus(Secret, ExchangeName + "En" + sb.ToString() + "()" + Apikey).Trim();
+            return StockAPI.Decrypt(Secret, ExchangeName + "En" + sb.ToString() + "()" + Apikey).Trim();
         }
 
         private string GetSignedString(string pSource, long pNonce) {
@@ -306,14 +306,14 @@ namespace SolnoDex.api {
             }
             lastRequestTime = DateTime.Now;
             var milliseconds = Balance.GetSeconds() * 1000;
-            hh.DefaultRequestHeaders.Clear();
-            hh.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            hh.DefaultRequestHeaders.Add("FTX-KEY", Apikey);
+            client.DefaultRequestHeaders.Clear();
+            client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+            client.DefaultRequestHeaders.Add("FTX-KEY", Apikey);
             // The signature covers the timestamp, then the upper-case method, the path under /api/
             // and the body, in that order. It must match the FTX-TS header and the path that is
             // actually sent.
-            hh.DefaultRequestHeaders.Add("FTX-SIGN", GetSignedString($"{pType.ToUpper()}/api/{pURL}{pBody}", milliseconds).ToLower());
-            hh.DefaultRequestHeaders.Add("FTX-TS", milliseconds.ToString());
+            client.DefaultRequestHeaders.Add("FTX-SIGN", GetSignedString($"{pType.ToUpper()}/api/{pURL}{pBody}", milliseconds).ToLower());
+            client.DefaultRequestHeaders.Add("FTX-TS", milliseconds.ToString());
         }
 
         private string GetRequest(string pMethod) {
@@ -321,7 +321,7 @@ namespace SolnoDex.api {
             try {
                 Sign("GET", pMethod, "");
                 string url = API_URL + pMethod.Replace(API_URL, "");
-                content = ProcessResponse(hh.GetAsync(url));
+                content = ProcessResponse(client.GetAsync(url));
                 // A 429 response is retried recursively after the 2 s sleep in ProcessResponse,
                 // with no limit on the number of retries.
                 if (content == "429") {
@@ -340,7 +340,7 @@ namespace SolnoDex.api {
             try {
                 Sign("DELETE", pMethod, "");
                 string url = API_URL + pMethod.Replace(API_URL, "");
-                content = ProcessResponse(hh.DeleteAsync(url));
+                content = ProcessResponse(client.DeleteAsync(url));
                 if (content == "429") {
                     // too many requests
                     return DeleteRequest(pMethod);
@@ -395,7 +395,7 @@ namespace SolnoDex.api {
             try {
                 Sign("POST", pMethod, pBody);
                 string url = API_URL + pMethod.Replace(API_URL, "");
-                content = ProcessResponse(hh.PostAsync(url, pBody == null ? null : new StringContent(pBody, Encoding.UTF8, "application/json")));
+                content = ProcessResponse(client.PostAsync(url, pBody == null ? null : new StringContent(pBody, Encoding.UTF8, "application/json")));
                 if (content == "429") {
                     // too many requests, repeat
                     return PostRequest(pMethod, pBody);

@@ -30,7 +30,7 @@ namespace SolnoDex.api
 
         public HitBTCUtils()
         {
-            hh = new HttpClient { BaseAddress = new Uri(API_URL) };
+            client = new HttpClient { BaseAddress = new Uri(API_URL) };
         }
 
         private struct SymbolRules
@@ -114,11 +114,11 @@ namespace SolnoDex.api
                 if (pSigned)
                 {
                     string timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString();
-                    string signature = CreateSignature(pMethod.Method + new Uri(hh.BaseAddress, path).PathAndQuery + pBody + timestamp);
+                    string signature = CreateSignature(pMethod.Method + new Uri(client.BaseAddress, path).PathAndQuery + pBody + timestamp);
                     request.Headers.Authorization = new AuthenticationHeaderValue("HS256",
                         Convert.ToBase64String(Encoding.UTF8.GetBytes(Apikey + ":" + signature + ":" + timestamp)));
                 }
-                using (HttpResponseMessage response = hh.SendAsync(request).GetAwaiter().GetResult())
+                using (HttpResponseMessage response = client.SendAsync(request).GetAwaiter().GetResult())
                 {
                     string result = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     Say(pMethod.Method + " " + path + "> " + result.Substring(0, Math.Min(result.Length, 300)));
@@ -300,7 +300,7 @@ namespace SolnoDex.api
                         BalanceItem coin = coins.FirstOrDefault(x => x.Currency?.ToUpper() == currency);
                         balances[currency] = new BalanceElements { free = coin.Available, locked = coin.Reserved };
                     }
-                    Balance.Assets[ExchangeName] = new BalanceElements2 { balances = balances, updatedAt = Balance.DateTimeISO() };
+                    Balance.Assets[ExchangeName] = new ExchangeBalances { balances = balances, updatedAt = Balance.DateTimeISO() };
                 }
             }
             catch (Exception e)

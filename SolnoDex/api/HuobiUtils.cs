@@ -29,7 +29,7 @@ namespace SolnoDex.api
 
         public HuobiUtils()
         {
-            hh = new HttpClient { BaseAddress = new Uri(API_URL) };
+            client = new HttpClient { BaseAddress = new Uri(API_URL) };
         }
 
         internal override event EventHandler<StringEventArgs> OnMessage;
@@ -67,7 +67,7 @@ namespace SolnoDex.api
                 parameters.AddRange(pQuery.Split('&'));
             parameters.Sort(string.CompareOrdinal);
             string query = string.Join("&", parameters);
-            string payload = pMethod + "\n" + hh.BaseAddress.Host.ToLower() + "\n" + pPath + "\n" + query;
+            string payload = pMethod + "\n" + client.BaseAddress.Host.ToLower() + "\n" + pPath + "\n" + query;
             using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(Secret ?? "")))
                 return pPath + "?" + query + "&Signature=" + Uri.EscapeDataString(Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(payload))));
         }
@@ -79,8 +79,8 @@ namespace SolnoDex.api
         {
             string url = pSigned ? SignedPath(pMethod, pPath, pQuery) : pPath + (string.IsNullOrEmpty(pQuery) ? "" : "?" + pQuery);
             HttpResponseMessage response = pMethod == "POST"
-                ? hh.PostAsync(url, new StringContent(pBody ?? "{}", Encoding.UTF8, "application/json")).GetAwaiter().GetResult()
-                : hh.GetAsync(url).GetAwaiter().GetResult();
+                ? client.PostAsync(url, new StringContent(pBody ?? "{}", Encoding.UTF8, "application/json")).GetAwaiter().GetResult()
+                : client.GetAsync(url).GetAwaiter().GetResult();
             string result = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             Say(pPath + "> " + (result ?? "").Substring(0, Math.Min((result ?? "").Length, 300)));
             return result;
@@ -296,7 +296,7 @@ namespace SolnoDex.api
                 if (all != null)
                 {
                     Connected = true;
-                    Balance.Assets[ExchangeName] = new BalanceElements2
+                    Balance.Assets[ExchangeName] = new ExchangeBalances
                     {
                         balances = all.Where(x => Balance.Currencies.Contains(x.Key)).ToDictionary(x => x.Key, x => x.Value),
                         updatedAt = Balance.DateTimeISO()

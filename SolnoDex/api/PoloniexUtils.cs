@@ -71,7 +71,7 @@ namespace SolnoDex.api
             foo2.Append('r');
             foo2.Append('i');
             foo2.Append('n');
-            return Dencryptus(Secret, ExchangeName + "En" + foo2.ToString() + "g()" + Apikey).Trim();
+            return Decrypt(Secret, ExchangeName + "En" + foo2.ToString() + "g()" + Apikey).Trim();
 
         }
         private static string XLM2STR(string pCurrency)
@@ -178,9 +178,9 @@ namespace SolnoDex.api
             if (!string.IsNullOrWhiteSpace(Apikey) && !string.IsNullOrWhiteSpace(Secret))
                 try
                 {
-	                if (hh == null)
+	                if (client == null)
 	                {
-		                hh = new HttpClient
+		                client = new HttpClient
 		                {
 			                BaseAddress = new Uri(API_URL)
 		                };
@@ -201,10 +201,10 @@ namespace SolnoDex.api
 
                     // Headers live on the shared client, so they are cleared and rebuilt for every
                     // request.
-                    hh.DefaultRequestHeaders.Clear();
-                    hh.DefaultRequestHeaders.Add("key", Apikey);
-                    hh.DefaultRequestHeaders.Add("signature", GetSignedString(baz));
-                    hh.DefaultRequestHeaders.Add("signTimestamp", foo);
+                    client.DefaultRequestHeaders.Clear();
+                    client.DefaultRequestHeaders.Add("key", Apikey);
+                    client.DefaultRequestHeaders.Add("signature", GetSignedString(baz));
+                    client.DefaultRequestHeaders.Add("signTimestamp", foo);
                     return true;
                 }
             catch (Exception ex)
@@ -219,7 +219,7 @@ namespace SolnoDex.api
             if (PrepareRequest("GET", pPath, pQuery))
                 try
                 {
-                    HttpResponseMessage response = hh.GetAsync(pPath + (string.IsNullOrWhiteSpace(pQuery) ? "" : ("?" + pQuery))).Result;
+                    HttpResponseMessage response = client.GetAsync(pPath + (string.IsNullOrWhiteSpace(pQuery) ? "" : ("?" + pQuery))).Result;
                     // On HTTP 429 the call waits two seconds and retries the same request
                     // recursively.
                     if ((int)response.StatusCode == 429)//too many requests
@@ -240,7 +240,7 @@ namespace SolnoDex.api
         {
             string responseBody = string.Empty;
             if(PrepareRequest("DELETE", pPath)){
-		        HttpResponseMessage response = hh.DeleteAsync(pPath).Result;
+		        HttpResponseMessage response = client.DeleteAsync(pPath).Result;
 		        if ((int)response.StatusCode == 429)//too many requests
 		        {
 			        Thread.Sleep(2000);
@@ -258,7 +258,7 @@ namespace SolnoDex.api
             // though it is sent as content.
             if(PrepareRequest("POST", pPath, "requestBody=" + pBody)){
 		        var content = new StringContent(pBody, Encoding.UTF8, "application/json");
-		        using (var response = hh.PostAsync(pPath, content))
+		        using (var response = client.PostAsync(pPath, content))
 		        using (HttpContent responseContent = response.GetAwaiter().GetResult().Content)
 		        {
 			        responseBody = responseContent.ReadAsStringAsync().GetAwaiter().GetResult().Trim();
@@ -732,7 +732,7 @@ namespace SolnoDex.api
                             }
 
                         }
-                        Balance.Assets[ExchangeName] = new BalanceElements2() { balances = localAssets, updatedAt = Balance.DateTimeISO() };
+                        Balance.Assets[ExchangeName] = new ExchangeBalances() { balances = localAssets, updatedAt = Balance.DateTimeISO() };
                     }
                 }
             }

@@ -16,7 +16,7 @@ namespace SolnoDex.api
             private string secret, passPhrase, apikey;
             internal virtual bool SupportsSecretEncryption => false;
 
-            protected HttpClient hh;
+            protected HttpClient client;
             internal bool Connected = false, BalancesSent = false;
 
             internal static Dictionary<string, Dictionary<string, Dictionary<string, string>>> Instruments;
@@ -39,7 +39,7 @@ namespace SolnoDex.api
                   {
                         string secretString = value;
                         if (SupportsSecretEncryption && !string.IsNullOrWhiteSpace(secretString))
-                              secretString = Encryptus(secretString, ExchangeName + "En" + "cryptCode.Text.ToString" + "()" + Apikey);
+                              secretString = Encrypt(secretString, ExchangeName + "En" + "cryptCode.Text.ToString" + "()" + Apikey);
                         else
                               secretString = value;
 
@@ -59,7 +59,7 @@ namespace SolnoDex.api
                   {
                         string pass = value;
                         if (SupportsSecretEncryption && !string.IsNullOrWhiteSpace(pass))
-                              pass = Encryptus(pass, ExchangeName + "En" + "cryptCode.Text.ToStrin" + "()" + Apikey);
+                              pass = Encrypt(pass, ExchangeName + "En" + "cryptCode.Text.ToStrin" + "()" + Apikey);
                         else
                               pass = value;
 
@@ -119,15 +119,13 @@ namespace SolnoDex.api
                   return false;
             }
 
-            private string Encryptus(string x, string encrypt)//encrypting secret key and passphrase
+            private string Encrypt(string pText, string pKey)//encrypting secret key and passphrase
             {
                   try
                   {
-                        string toEncrypt = x;
-                        byte[] toEncryptArray = Encoding.UTF8.GetBytes(toEncrypt);
-                        string key = encrypt;//secret key for encryption
+                        byte[] toEncryptArray = Encoding.UTF8.GetBytes(pText);
                         using MD5CryptoServiceProvider hashMd5 = new MD5CryptoServiceProvider();
-                        byte[] keyArray = hashMd5.ComputeHash(Encoding.UTF8.GetBytes(key));
+                        byte[] keyArray = hashMd5.ComputeHash(Encoding.UTF8.GetBytes(pKey));
                         using TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider
                         {
                               Key = keyArray,
@@ -137,7 +135,7 @@ namespace SolnoDex.api
                         using ICryptoTransform cTransform = tdes.CreateEncryptor();
                         byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
 
-                        return Convert.ToBase64String(resultArray, 0, resultArray.Length).ToString();
+                        return Convert.ToBase64String(resultArray, 0, resultArray.Length);
                   }
                   catch (Exception ex) { return ex.Message; }
             }
@@ -164,31 +162,29 @@ namespace SolnoDex.api
                   if (!SupportsSecretEncryption)
                         if (instrumentValue.StartsWith("t"))
                         {
-                              string tes = instrumentValue.Replace("t" + symb, symb);
-                              if (instrumentValue != tes)
-                                    instrumentValue = tes.Replace("USD", "UST");
+                              string unprefixed = instrumentValue.Replace("t" + symb, symb);
+                              if (instrumentValue != unprefixed)
+                                    instrumentValue = unprefixed.Replace("USD", "UST");
                         }
 
                   return instrumentValue;
             }
-            internal static string Dencryptus(string x, string keyai)
+            internal static string Decrypt(string pText, string pKey)
             {
                   try
                   {
-                        string toDecrypt = x.Replace("\0", null);
-                        byte[] toEncryptArray = Convert.FromBase64String(toDecrypt);
+                        byte[] toDecryptArray = Convert.FromBase64String(pText.Replace("\0", null));
 
-                        string key = keyai;
                         using MD5CryptoServiceProvider hashMd5 = new MD5CryptoServiceProvider();
-                        byte[] keyArray = hashMd5.ComputeHash(Encoding.UTF8.GetBytes(key));
+                        byte[] keyArray = hashMd5.ComputeHash(Encoding.UTF8.GetBytes(pKey));
                         using TripleDESCryptoServiceProvider tdes = new TripleDESCryptoServiceProvider();
                         tdes.Key = keyArray;
                         tdes.Mode = CipherMode.ECB;
                         tdes.Padding = PaddingMode.PKCS7;
                         using ICryptoTransform cTransform = tdes.CreateDecryptor();
-                        byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0, toEncryptArray.Length);
+                        byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0, toDecryptArray.Length);
 
-                        return Encoding.UTF8.GetString(resultArray).ToString();
+                        return Encoding.UTF8.GetString(resultArray);
                   }
                   catch (Exception ex) { return ex.Message; }
             }
@@ -211,7 +207,7 @@ namespace SolnoDex.api
             }
             internal class BalanceEventArgs : EventArgs
             {
-                  internal BalanceElements2 Balances;
+                  internal ExchangeBalances Balances;
             }
             internal class StringEventArgs : EventArgs
             {
@@ -277,8 +273,8 @@ namespace SolnoDex.api
 
             public void Dispose()
             {
-                  if (hh != null)
-                        hh.Dispose();
+                  if (client != null)
+                        client.Dispose();
             }
 
             internal abstract string Buy(string pQP, decimal pVolume, decimal pPrice);

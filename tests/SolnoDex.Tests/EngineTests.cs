@@ -30,7 +30,7 @@ namespace SolnoDex.Tests
             StockAPI binance = Exchange("BNNC").API, bitstamp = Exchange("BTSP").API;
             binance.Apikey = bitstamp.Apikey = "key";
             binance.Secret = bitstamp.Secret = "secret";
-            SetField(binance, "hh", Client("https://api.binance.com", req =>
+            SetField(binance, "client", Client("https://api.binance.com", req =>
             {
                 string path = req.RequestUri.AbsolutePath, query = req.RequestUri.Query;
                 Requests.Add("BNNC " + req.Method + " " + path + query.Split('&').FirstOrDefault(p => p.Contains("side=")));

@@ -37,7 +37,7 @@ namespace SolnoDex.Tests
             bybit.BalancesSent = true;
             bybit.Secret = "secret";
             var bitstamp = new BitstampUtils { Apikey = "key", Secret = "secret" };
-            string roundTrip = StockAPI.Dencryptus((string)typeof(StockAPI).GetMethod("Encryptus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bitstamp, new object[] { "secret", "own key" }), "own key");
+            string roundTrip = StockAPI.Decrypt((string)typeof(StockAPI).GetMethod("Encrypt", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bitstamp, new object[] { "secret", "own key" }), "own key");
 
             Assert.NotEqual("secret", encrypted);
             Assert.Equal(encrypted, bybit.Secret);

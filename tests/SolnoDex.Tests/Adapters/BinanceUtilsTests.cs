@@ -21,7 +21,7 @@ namespace SolnoDex.Tests
         private static BinanceUtils Api(List<HttpRequestMessage> pSent, Func<HttpRequestMessage, string> pAnswer)
         {
             var api = new BinanceUtils { Apikey = "key", Secret = "secret" };
-            SetField(api, "hh", Client("https://api.example/", req => { pSent.Add(req); return pAnswer(req); }));
+            SetField(api, "client", Client("https://api.example/", req => { pSent.Add(req); return pAnswer(req); }));
             return api;
         }
 
@@ -65,7 +65,7 @@ namespace SolnoDex.Tests
 
             Assert.True(api.GetBalances());
             Signed(sent.Last());
-            BalanceElements2 assets = Balance.Assets["BNNC"];
+            ExchangeBalances assets = Balance.Assets["BNNC"];
             Assert.Equal(new[] { "BTC", "USDT" }, assets.balances.Keys.OrderBy(k => k));
             Assert.Equal((0.5m, 0.1m), (assets.balances["BTC"].free, assets.balances["BTC"].locked));
             Assert.Equal(1000m, assets.balances["USDT"].free);

@@ -18,7 +18,7 @@ namespace SolnoDex.Tests
         {
             var api = new BitForexUtils { Apikey = "key", Secret = "secret" };
             SetField(api, "Filters", new[] { new BitForexUtils.ExchangeInfo { Symbol = "coin-usdt-btc", AmountPrecision = 4, PricePrecision = 2, MinOrderAmount = 0.0001m } });
-            SetField(api, "hh", Client("https://api.bitforex.com", req =>
+            SetField(api, "client", Client("https://api.bitforex.com", req =>
             {
                 pSent.Add(req);
                 string query = req.RequestUri.Query;
@@ -72,7 +72,7 @@ namespace SolnoDex.Tests
 
                 Assert.True(api.GetBalances());
                 Assert.StartsWith("/api/v1/fund/allAccount?accessKey=key&nonce=", Signed(sent.Last()));
-                BalanceElements2 assets = Balance.Assets["BTFX"];
+                ExchangeBalances assets = Balance.Assets["BTFX"];
                 Assert.Equal(new[] { "BTC", "USDT" }, assets.balances.Keys.OrderBy(k => k));
                 Assert.Equal((0.5m, 0.1m), (assets.balances["BTC"].free, assets.balances["BTC"].locked));
 

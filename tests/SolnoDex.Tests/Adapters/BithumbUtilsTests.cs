@@ -30,7 +30,7 @@ namespace SolnoDex.Tests
             var api = new BithumbUtils { Apikey = "key", Secret = "secret" };
             var bodies = new Dictionary<string, JObject>();
             var badSignatures = new List<string>();
-            SetField(api, "hh", Client("https://global-openapi.bithumb.pro/", req =>
+            SetField(api, "client", Client("https://global-openapi.bithumb.pro/", req =>
             {
                 string path = req.RequestUri.AbsolutePath;
                 if (path == "/openapi/v1/spot/config")
@@ -115,7 +115,7 @@ namespace SolnoDex.Tests
         public void OrdersHistoryDoesNotNeedTheCallersThread()
         {
             var api = new BithumbUtils { Apikey = "key", Secret = "secret" };
-            SetField(api, "hh", new HttpClient(new AnswersLater()) { BaseAddress = new Uri("https://global-openapi.bithumb.pro/") });
+            SetField(api, "client", new HttpClient(new AnswersLater()) { BaseAddress = new Uri("https://global-openapi.bithumb.pro/") });
             string history = null;
             var page = new Thread(() =>
             {

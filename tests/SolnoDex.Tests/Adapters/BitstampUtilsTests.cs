@@ -46,7 +46,7 @@ namespace SolnoDex.Tests
                 }));
 
                 Assert.True(api.GetBalances());
-                BalanceElements2 assets = Balance.Assets["BTSP"];
+                ExchangeBalances assets = Balance.Assets["BTSP"];
                 Assert.Equal((0.5m, 0.1m), (assets.balances["BTC"].free, assets.balances["BTC"].locked));
                 Assert.Equal((1000m, 20m), (assets.balances["USD"].free, assets.balances["LINK"].free));
                 // Without a body the content type is left out of the signed text.

@@ -27,7 +27,7 @@ namespace SolnoDex.Tests
             api.Secret = "secret";
             JObject placed = null;
             var badSignatures = new List<string>();
-            SetField(api, "hh", Client("https://api.example/", req =>
+            SetField(api, "client", Client("https://api.example/", req =>
             {
                 string path = req.RequestUri.AbsolutePath;
                 // Signed text: the sorted pairs, to which "&sign=" + HMAC is added last.
@@ -92,7 +92,7 @@ namespace SolnoDex.Tests
         public void DepositSeenInBothPassesIsPublished()
         {
             var api = new BybitUtils { Apikey = "key", Secret = "secret", Connected = true };
-            SetField(api, "hh", Client("https://api.example/", req => req.RequestUri.AbsolutePath == "/v2/private/wallet/fund/records"
+            SetField(api, "client", Client("https://api.example/", req => req.RequestUri.AbsolutePath == "/v2/private/wallet/fund/records"
                 ? "{\"ret_code\":0,\"ret_msg\":\"OK\",\"result\":{\"data\":[{\"coin\":\"USDT\",\"type\":\"Deposit\",\"amount\":\"10\",\"tx_id\":\"tx1\",\"exec_time\":\"2023-07-01T00:00:00.000Z\"}]}}"
                 : "{\"ret_code\":0,\"ret_msg\":\"OK\",\"result\":{\"data\":[]}}"));
             string[] result = api.GetDepositsWithdrawals();

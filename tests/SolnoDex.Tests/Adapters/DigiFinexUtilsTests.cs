@@ -26,7 +26,7 @@ namespace SolnoDex.Tests
             var api = new DigiFinexUtils { Apikey = "key" };
             api.Secret = "secret";
             string body = null, sign = null;
-            SetField(api, "hh", Client("https://api.example/v3/", req =>
+            SetField(api, "client", Client("https://api.example/v3/", req =>
             {
                 switch (req.RequestUri.AbsolutePath)
                 {
@@ -79,7 +79,7 @@ namespace SolnoDex.Tests
         {
             Balance.Currencies.Add("USDT");
             var api = new DigiFinexUtils();
-            SetField(api, "hh", Client("https://api.example/v3/", req => ""));
+            SetField(api, "client", Client("https://api.example/v3/", req => ""));
             Action<string> receive = text =>
             {
                 var packed = new MemoryStream();

@@ -24,7 +24,7 @@ namespace SolnoDex.Tests
             api.Secret = "secret";
             Assert.NotEqual("secret", api.Secret);
             JObject placed = null;
-            SetField(api, "hh", Client("https://api.example/api/", req =>
+            SetField(api, "client", Client("https://api.example/api/", req =>
             {
                 string ts = req.Headers.GetValues("FTX-TS").Single();
                 string body = req.Content?.ReadAsStringAsync().Result ?? "";
@@ -77,7 +77,7 @@ namespace SolnoDex.Tests
             var api = new FtxUtils { Apikey = "key" };
             api.Secret = "secret";
             api.Connected = true;
-            SetField(api, "hh", Client("https://api.example/api/", req => req.RequestUri.AbsolutePath == "/api/wallet/deposits"
+            SetField(api, "client", Client("https://api.example/api/", req => req.RequestUri.AbsolutePath == "/api/wallet/deposits"
                 ? "{\"success\":true,\"result\":[{\"coin\":\"USD\",\"size\":100,\"status\":\"complete\",\"time\":\"2024-01-01T00:00:00+00:00\",\"txid\":null}]}"
                 : "{\"success\":true,\"result\":[]}"));
 

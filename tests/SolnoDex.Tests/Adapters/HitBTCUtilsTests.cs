@@ -24,7 +24,7 @@ namespace SolnoDex.Tests
             var api = new HitBTCUtils { Apikey = "key", Secret = "secret" };
             var sent = new List<string>();
             var badSignatures = new List<string>();
-            SetField(api, "hh", Client("https://api.example/api/3/", req =>
+            SetField(api, "client", Client("https://api.example/api/3/", req =>
             {
                 string path = req.RequestUri.PathAndQuery;
                 string body = req.Content?.ReadAsStringAsync().Result;

@@ -25,7 +25,7 @@ namespace SolnoDex.Tests
             api.Secret = "secret";
             var bad = new List<string>();
             JObject placed = null;
-            SetField(api, "hh", Client("https://api.example/", req =>
+            SetField(api, "client", Client("https://api.example/", req =>
             {
                 string path = req.RequestUri.AbsolutePath;
                 if (path == "/v1/common/symbols")

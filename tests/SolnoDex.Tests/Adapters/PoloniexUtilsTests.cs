@@ -27,7 +27,7 @@ namespace SolnoDex.Tests
             // The taker fee is known (from feeinfo or a fill) before executions are asked for.
             SetField(api, "volumeFeeMultiplier", 0.998M);
             JObject placed = null;
-            SetField(api, "hh", Client("https://api.example/", req =>
+            SetField(api, "client", Client("https://api.example/", req =>
             {
                 string ts = req.Headers.GetValues("signTimestamp").Single();
                 string body = req.Content?.ReadAsStringAsync().Result;
@@ -92,7 +92,7 @@ namespace SolnoDex.Tests
             api.Secret = "old";
             string secret = "old", markets = "", body = null;
             int badSignatures = 0;
-            SetField(api, "hh", Client("https://api.example/", req =>
+            SetField(api, "client", Client("https://api.example/", req =>
             {
                 string ts = req.Headers.GetValues("signTimestamp").Single();
                 body = req.Content?.ReadAsStringAsync().Result;
