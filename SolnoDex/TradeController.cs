@@ -92,11 +92,11 @@ namespace SolnoDex
             CreateBackendConnection();
             wsBrirera = new WebSocketSharp.WebSocket(ConfigurationManager.ConnectionStrings["SpreadURL"].ConnectionString);
             wsBrirera.OnMessage += WsOnMessageFromSpreads;
-            wsBrirera.OnError += delegate(object sender1, WebSocketSharp.ErrorEventArgs e1)
+            wsBrirera.OnError += delegate(object sender, WebSocketSharp.ErrorEventArgs e)
               {
-                  string msg = e1.Message + " / " + e1.Exception;
+                  string msg = e.Message + " / " + e.Exception;
                   OnMessage?.Invoke(this, new StockAPI.StringEventArgs { Data = msg });
-                  log.Error(e1.Exception, msg);
+                  log.Error(e.Exception, msg);
               };
 
             threadSendTradeSummaries = new Thread(SendTradeSummaries) { IsBackground = true};
@@ -109,11 +109,10 @@ namespace SolnoDex
         }
         private void Say(string pMessage)
         {
-            string res = pMessage;
             Console.WriteLine(pMessage);
             OnMessage?.Invoke(this,
                new StockAPI.StringEventArgs { Data = pMessage });
-            log.Trace(res);
+            log.Trace(pMessage);
         }
         private void SayError(Exception pException, string pMethodName)
         {
@@ -284,7 +283,7 @@ namespace SolnoDex
                                                     Parallel.Invoke(() => orderIdL = apis[tickResult.Left].Buy(tickResult.QP, amountToBuy, askLeft[0]),
                                                                     () => orderIdR = apis[tickResult.Right].Sell(tickResult.QP, amountToSell, bidRight[0]));
                                                     Say("18. " + qp + ": first attempt to place orders was made");
-                                                    for (byte ner = 0; ner < 2; ner++)
+                                                    for (byte attempt = 0; attempt < 2; attempt++)
                                                     {
                                                         if (orderIdL == null && orderIdR != null)
                                                         {
@@ -394,7 +393,7 @@ namespace SolnoDex
                                                             string orderIdR = null;
                                                             Parallel.Invoke(() => orderIdL = boughtVolume == decimal.Zero ? "-" : apis[tickResult.Left].Sell(tickResult.QP, boughtVolume, bidLeft[0]),
                                                                             () => orderIdR = soldVolume == decimal.Zero ? "-" : apis[tickResult.Right].Buy(tickResult.QP, soldVolume, askRight[0]));
-                                                            for (byte ier = 0; ier < 2; ier++)
+                                                            for (byte attempt = 0; attempt < 2; attempt++)
                                                             {
                                                                 if (orderIdL == null && orderIdR != null)
                                                                 {
@@ -411,10 +410,10 @@ namespace SolnoDex
 
                                                             if (orderIdR != null || orderIdL != null)
                                                             {
-                                                                string pls = "New orders for " + tickResult.QP + ": \nsell=" + boughtVolume + " * " + bidLeft[0] + ", ID " + orderIdL + "; \nbuy=" + soldVolume + " * " + askRight[0] + ", ID " + orderIdR;
-                                                                log.Debug(pls.Replace("\n", ""));
-                                                                Utils.NotifyIcon.ShowBalloonTip("VALMELIO", pls, BalloonIcon.Info);
-                                                                OnMessage?.Invoke(this, new StockAPI.StringEventArgs { Data = pls });
+                                                                string message = "New orders for " + tickResult.QP + ": \nsell=" + boughtVolume + " * " + bidLeft[0] + ", ID " + orderIdL + "; \nbuy=" + soldVolume + " * " + askRight[0] + ", ID " + orderIdR;
+                                                                log.Debug(message.Replace("\n", ""));
+                                                                Utils.NotifyIcon.ShowBalloonTip("VALMELIO", message, BalloonIcon.Info);
+                                                                OnMessage?.Invoke(this, new StockAPI.StringEventArgs { Data = message });
                                                             }
                                                             if (orderIdL == null && orderIdR != null || orderIdR == null && orderIdL != null)
                                                             {
@@ -438,9 +437,9 @@ namespace SolnoDex
                         }
                     }
                 }
-                catch (Exception qp1)
+                catch (Exception ex)
                 {
-                    SayError(qp1, "WsOnMessageFromSpreads");
+                    SayError(ex, "WsOnMessageFromSpreads");
                 }
                 finally
                 {
@@ -469,9 +468,9 @@ namespace SolnoDex
             {
                 wsBackend = new WebSocketSharp.WebSocket(ConfigurationManager.ConnectionStrings["StatusURL"].ConnectionString);
                 wsBackend.OnMessage += WsOnMessageFromBackend;
-                wsBackend.OnError += delegate(object sender1, WebSocketSharp.ErrorEventArgs e1)
+                wsBackend.OnError += delegate(object sender, WebSocketSharp.ErrorEventArgs e)
                               {
-                                  SayError(e1.Exception, e1.Message);
+                                  SayError(e.Exception, e.Message);
                               };
                 wsBackend.WaitTime = TimeSpan.FromMinutes(3.0);
             }
@@ -619,9 +618,9 @@ namespace SolnoDex
                         }
                         else
                         {
-                            string s1 = "leftAsk" + pQP;
-                            if (CurrentPrices.ContainsKey(s1) &&
-                                !apis[left].VolumeIsGood(pQP, volume, CurrentPrices[s1]))
+                            string leftAskKey = "leftAsk" + pQP;
+                            if (CurrentPrices.ContainsKey(leftAskKey) &&
+                                !apis[left].VolumeIsGood(pQP, volume, CurrentPrices[leftAskKey]))
                             {
                                 string json = JsonSerialize.Serialize(QPItem.GetTradingHistory(pSessionID));
                                 await ApiRequest("TradeSummaryURL", json);
@@ -706,7 +705,7 @@ namespace SolnoDex
                     Utils.NotifyIcon.ShowBalloonTip("VALMELIO", msg, BalloonIcon.Info);
                 }
             }
-            catch (Exception e1) { Trade?.SayError(e1, "TradeExecuted"); }
+            catch (Exception ex) { Trade?.SayError(ex, "TradeExecuted"); }
         }
 
         private void OrderExpired(object sender, StockAPI.TEEventArgs e)
@@ -790,11 +789,11 @@ namespace SolnoDex
                         }
                     }
                 }
-                catch (Exception e1)
+                catch (Exception ex)
                 {
-                    string msgerr = "Ws_OnMessage: " + e1.Message + " / " + e1.InnerException;
+                    string msgerr = "Ws_OnMessage: " + ex.Message + " / " + ex.InnerException;
                     OnMessage?.Invoke(sender, new StockAPI.StringEventArgs { Data = msgerr });
-                    log.Error(e1, msgerr);
+                    log.Error(ex, msgerr);
                 }
             }
             else if (e.IsPing)
@@ -841,20 +840,20 @@ namespace SolnoDex
                 decimal maxAmount = Math.Max(boughtAmount, pSubscription.GetSoldAmount());
                 if (maxAmount > decimal.Zero)
                 {
-                    string s = "rightBid" + pSubscription.QP;
-                    string s1 = "leftAsk" + pSubscription.QP;
-                    if (!CurrentPrices.ContainsKey(s) || !CurrentPrices.ContainsKey(s1))
+                    string rightBidKey = "rightBid" + pSubscription.QP;
+                    string leftAskKey = "leftAsk" + pSubscription.QP;
+                    if (!CurrentPrices.ContainsKey(rightBidKey) || !CurrentPrices.ContainsKey(leftAskKey))
                         result = true;
                     else
                     {
-                        if (CurrentPrices[s] * maxAmount > 1)
+                        if (CurrentPrices[rightBidKey] * maxAmount > 1)
                         {
                             Dictionary<string, StockAPI> apis = GetAPIs();
                             StockAPI apiSell = apis[pSubscription.QP.Substring(5, 4)];
-                            if (apiSell.VolumeIsGood(pSubscription.QP, maxAmount, CurrentPrices[s]))
+                            if (apiSell.VolumeIsGood(pSubscription.QP, maxAmount, CurrentPrices[rightBidKey]))
                             {
                                 StockAPI apiBuy = apis[pSubscription.QP.Substring(0, 4)];
-                                if (apiBuy.VolumeIsGood(pSubscription.QP, maxAmount, CurrentPrices[s1]))
+                                if (apiBuy.VolumeIsGood(pSubscription.QP, maxAmount, CurrentPrices[leftAskKey]))
                                 {
                                     string pureSymbol = pSubscription.QP.Substring(10);
                                     pureSymbol = pureSymbol.Substring(0, pureSymbol.IndexOf("_"));
@@ -862,10 +861,10 @@ namespace SolnoDex
                                         result = true;
                                     else
                                     {
-                                        if (apiBuy.VolumeIsGood(pSubscription.QP, availAmount + reservedAmount, CurrentPrices[s1]))
+                                        if (apiBuy.VolumeIsGood(pSubscription.QP, availAmount + reservedAmount, CurrentPrices[leftAskKey]))
                                         {
                                             result = true;
-                                            Say(pSubscription.QP + ", session is still open: " + availAmount + "*" + CurrentPrices[s1]);
+                                            Say(pSubscription.QP + ", session is still open: " + availAmount + "*" + CurrentPrices[leftAskKey]);
                                         }
                                         else if (pSubscription.Status == DELETING)
                                             ClearOrdersHistory(pSubscription.QP);
@@ -1080,12 +1079,12 @@ namespace SolnoDex
                     if (vol > decimal.Zero)
                     {
                         Dictionary<string, StockAPI> apis = GetAPIs();
-                        string s = "rightBid" + pQP;
-                        string s1 = "leftAsk" + pQP;
-                        if (CurrentPrices.ContainsKey(s) && CurrentPrices.ContainsKey(s1))
+                        string rightBidKey = "rightBid" + pQP;
+                        string leftAskKey = "leftAsk" + pQP;
+                        if (CurrentPrices.ContainsKey(rightBidKey) && CurrentPrices.ContainsKey(leftAskKey))
                         {
-                            if (apis[exchLeft].VolumeIsGood(pQP, vol, CurrentPrices[s1]) &&
-                                apis[exchRight].VolumeIsGood(pQP, vol, CurrentPrices[s]))
+                            if (apis[exchLeft].VolumeIsGood(pQP, vol, CurrentPrices[leftAskKey]) &&
+                                apis[exchRight].VolumeIsGood(pQP, vol, CurrentPrices[rightBidKey]))
                                 return false;
                         }
                         else return false;
@@ -1398,10 +1397,10 @@ namespace SolnoDex
                                 QPItem lastOrder;
                                 if (vol > decimal.Zero)
                                 {
-                                    string s1 = "rightBid" + item.Key;
-                                    if (CurrentPrices.ContainsKey(s1))
+                                    string rightBidKey = "rightBid" + item.Key;
+                                    if (CurrentPrices.ContainsKey(rightBidKey))
                                     {
-                                        decimal p = CurrentPrices[s1];
+                                        decimal p = CurrentPrices[rightBidKey];
                                         if (p > decimal.Zero)
                                         {
                                             string exchSell = item.Key.Substring(5, 4);
@@ -1438,10 +1437,10 @@ namespace SolnoDex
                                 }
                                 else if (vol < decimal.Zero)
                                 {
-                                    string s2 = "leftAsk" + item.Key;
-                                    if (CurrentPrices.ContainsKey(s2))
+                                    string leftAskKey = "leftAsk" + item.Key;
+                                    if (CurrentPrices.ContainsKey(leftAskKey))
                                     {
-                                        decimal p = CurrentPrices[s2];
+                                        decimal p = CurrentPrices[leftAskKey];
                                         if (p > decimal.Zero)
                                         {
                                             string exchBuy = item.Key.Substring(0, 4);
