@@ -63,8 +63,8 @@ namespace SolnoDex
         /// </summary>
         private static string GetSettingsFile(bool pForSaving=false)
         {
-            string result = Assembly.GetExecutingAssembly().GetName().Name + ".cfg";
-            string userFile = GetAppDataDir() + result;
+            string fileName = Assembly.GetExecutingAssembly().GetName().Name + ".cfg";
+            string userFile = GetAppDataDir() + fileName;
             try
             {
                 if (!pForSaving)
@@ -72,7 +72,7 @@ namespace SolnoDex
                     // Compares only the drive letters.
                     if (AppDomain.CurrentDomain.BaseDirectory[0] != userFile[0])
                     {
-                        string AppDirFileName = AppDomain.CurrentDomain.BaseDirectory + result;
+                        string AppDirFileName = AppDomain.CurrentDomain.BaseDirectory + fileName;
                         if (File.Exists(AppDirFileName) && File.Exists(userFile) && File.GetLastWriteTime(userFile) < File.GetLastWriteTime(AppDirFileName))
                         {
                             userFile = AppDirFileName;
@@ -120,24 +120,24 @@ namespace SolnoDex
                 {
                     using (RegistryKey uninstallKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
-                        foreach (string displayName in uninstallKey.GetSubKeyNames())
+                        foreach (string subKeyName in uninstallKey.GetSubKeyNames())
                         {
-                            using RegistryKey displayNameKey = uninstallKey.OpenSubKey(displayName, true);
-                            object n = displayNameKey.GetValue("DisplayName");
-                            Console.WriteLine(n);
+                            using RegistryKey displayNameKey = uninstallKey.OpenSubKey(subKeyName, true);
+                            object displayName = displayNameKey.GetValue("DisplayName");
+                            Console.WriteLine(displayName);
                             // Only an entry whose display name contains this text is changed. The
                             // first match ends the loop.
-                            if (n == null || !n.ToString().Contains("VALMELIO TRADING BOT"))
+                            if (displayName == null || !displayName.ToString().Contains("VALMELIO TRADING BOT"))
                             {
                                 continue;
                             }
                             displayNameKey.SetValue("DisplayIcon", iconPath);
-                            using (StreamWriter sw2 = new StreamWriter(uninstallBat))
+                            using (StreamWriter writer = new StreamWriter(uninstallBat))
                             {
-                                sw2.WriteLine("taskkill /F /IM SolnoDex.exe");
-                                sw2.WriteLine(@"reg delete HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run /v NORNEVAN /f");
-                                sw2.WriteLine(@"rundll32.exe dfshim.dll,ShArpMaintain SolnoDex.application, Culture=neutral, PublicKeyToken=0000000000000000, processorArchitecture=msil");
-                                sw2.WriteLine("rd /S /Q \"" + System.Windows.Forms.Application.StartupPath + "\"");
+                                writer.WriteLine("taskkill /F /IM SolnoDex.exe");
+                                writer.WriteLine(@"reg delete HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Run /v NORNEVAN /f");
+                                writer.WriteLine(@"rundll32.exe dfshim.dll,ShArpMaintain SolnoDex.application, Culture=neutral, PublicKeyToken=0000000000000000, processorArchitecture=msil");
+                                writer.WriteLine("rd /S /Q \"" + System.Windows.Forms.Application.StartupPath + "\"");
                             }
                             displayNameKey.SetValue("UninstallString", "\"" + uninstallBat + "\"");
                             break;
@@ -263,8 +263,8 @@ namespace SolnoDex
                     {
                         fb.OnYes += new EventHandler((object snder, EventArgs ev) =>
                         {
-                            FancyBalloon fb2 = new FancyBalloon() { BalloonText = "There are OPEN orders!" };
-                            NotifyIcon.ShowCustomBalloon(fb2, PopupAnimation.Slide, 4000);
+                            FancyBalloon openOrdersBalloon = new FancyBalloon() { BalloonText = "There are OPEN orders!" };
+                            NotifyIcon.ShowCustomBalloon(openOrdersBalloon, PopupAnimation.Slide, 4000);
                         });
                     }
                     NotifyIcon.ShowCustomBalloon(fb, System.Windows.Controls.Primitives.PopupAnimation.Slide, 4000);
@@ -315,11 +315,11 @@ namespace SolnoDex
                     {
                         // Low space: if the program folder is on another drive, the file is
                         // written there instead. GetSettingsFile picks it up when it is newer.
-                        string disk2 = AppDomain.CurrentDomain.BaseDirectory.Substring(0, 3);
-                        if (disk2 != disk)
+                        string programDisk = AppDomain.CurrentDomain.BaseDirectory.Substring(0, 3);
+                        if (programDisk != disk)
                         {
-                            DriveInfo drv2 = new DriveInfo(disk2);
-                            if (settingsFileBytes.Length < drv2.AvailableFreeSpace)
+                            DriveInfo programDrive = new DriveInfo(programDisk);
+                            if (settingsFileBytes.Length < programDrive.AvailableFreeSpace)
                             {
                                 lock (lockSettingsFile)
                                 {
@@ -347,11 +347,11 @@ namespace SolnoDex
         /// </summary>
         internal static string GetAppDataDir()
         {
-            string path2 = System.Environment.ExpandEnvironmentVariables("%AppData%");
-            string tmpDir = path2 + System.IO.Path.DirectorySeparatorChar.ToString() + Assembly.GetExecutingAssembly().GetName().Name;
-            System.IO.Directory.CreateDirectory(tmpDir);
-            tmpDir = tmpDir + System.IO.Path.DirectorySeparatorChar.ToString();
-            return tmpDir;
+            string appData = System.Environment.ExpandEnvironmentVariables("%AppData%");
+            string dir = appData + System.IO.Path.DirectorySeparatorChar.ToString() + Assembly.GetExecutingAssembly().GetName().Name;
+            System.IO.Directory.CreateDirectory(dir);
+            dir = dir + System.IO.Path.DirectorySeparatorChar.ToString();
+            return dir;
         }
         internal static void SaveNornevanApiKey(string pKey, string pSecret)
         {
@@ -387,12 +387,12 @@ namespace SolnoDex
         /// <summary>
         /// Removes every key that starts with the given prefix, then saves.
         /// </summary>
-        internal static void RemoveSettings(string _exchange)
+        internal static void RemoveSettings(string pPrefix)
         {
             var dic = LoadSettings();
             if (dic != null)
             {
-                foreach (var item in dic.Where(k => k.Key.StartsWith(_exchange)).ToList())
+                foreach (var item in dic.Where(k => k.Key.StartsWith(pPrefix)).ToList())
                 {
                     dic.Remove(item.Key);
                 }
