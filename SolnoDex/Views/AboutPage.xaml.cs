@@ -33,9 +33,9 @@ namespace SolnoDex.Views
             InitializeComponent();
             // The minor version is padded to two digits, for example 1.2.3 becomes "ver. 1.02.3".
             string[] ver = typeof(AboutPage).Assembly.GetName().Version.ToString(3).Split('.');
-            string ver1 = ver[1];
-            if (ver1.Length == 1) ver1= "0"+ver[1];
-            tbxVersion.Text = "ver. "+ver[0] +"."+ ver1 +"."+ver[2];
+            string minor = ver[1];
+            if (minor.Length == 1) minor= "0"+ver[1];
+            tbxVersion.Text = "ver. "+ver[0] +"."+ minor +"."+ver[2];
             this.DataContext = UserInfo.User;
         }
 

@@ -22,16 +22,16 @@ namespace SolnoDex.Views
             // Subscribed here and removed in Page_Unloaded, so a page that is navigated away from
             // does not keep receiving messages.
             TradeController.Trade.OnMessage += Trade_OnMessage;
-            var menu = vieer.ContextMenu;
+            var menu = viewer.ContextMenu;
             // The menu is rebuilt on each load, which avoids duplicate items when the page is
             // shown again.
             menu.Items.Clear();
-            menu.Items.Add(new MenuItem { Command = ApplicationCommands.Copy, CommandTarget = vieer});
-            menu.Items.Add(new MenuItem { Command = ApplicationCommands.SelectAll, CommandTarget = vieer });
+            menu.Items.Add(new MenuItem { Command = ApplicationCommands.Copy, CommandTarget = viewer});
+            menu.Items.Add(new MenuItem { Command = ApplicationCommands.SelectAll, CommandTarget = viewer });
             var ordersMenuItem = new MenuItem
             {
                 Header = "Orders",
-                CommandTarget = vieer
+                CommandTarget = viewer
             };
             ordersMenuItem.Click += (sender1, e1) =>
             {
@@ -48,30 +48,30 @@ namespace SolnoDex.Views
                 var deleteLastSessionMenu = new MenuItem
                 {
                     Header = "Delete last session info",
-                    CommandTarget = vieer
+                    CommandTarget = viewer
                 };
                 menu.Items.Add(deleteLastSessionMenu);
                 var waPrice = new MenuItem
                 {
                     Header = "Show WA price",
-                    CommandTarget = vieer
+                    CommandTarget = viewer
                 };
                 menu.Items.Add(waPrice);
                 var lastSessionInfo = new MenuItem
                 {
                     Header = "Show Trading History for last session",
-                    CommandTarget = vieer
+                    CommandTarget = viewer
                 };
                 menu.Items.Add(lastSessionInfo);
                 foreach (var s in enabledQPs)
                 {
-                    var item1 = new MenuItem
+                    var deleteSessionItem = new MenuItem
                     {
                         Header = "_" + s.QP,
-                        CommandTarget = vieer
+                        CommandTarget = viewer
                     };
-                    deleteLastSessionMenu.Items.Add(item1);
-                    item1.Click += (sender1, e1) => {
+                    deleteLastSessionMenu.Items.Add(deleteSessionItem);
+                    deleteSessionItem.Click += (sender1, e1) => {
                         // The last order for this QP is taken as its latest session, and every
                         // order with that session ID is removed.
                         var last = QPItem.Orders.LastOrDefault(i => i.QP == s.QP);
@@ -88,22 +88,22 @@ namespace SolnoDex.Views
                             }
                         }
                     };
-                    var item2 = new MenuItem
+                    var waPriceItem = new MenuItem
                     {
                         Header = "_" + s.QP,
-                        CommandTarget = vieer
+                        CommandTarget = viewer
                     };
-                    waPrice.Items.Add(item2);
-                    item2.Click += (sender1, e1) => {
+                    waPrice.Items.Add(waPriceItem);
+                    waPriceItem.Click += (sender1, e1) => {
                         MessageBox.Show(QPItem.GetWAPrices(s.QP).ToString());
                     };
-                    var item3 = new MenuItem
+                    var historyItem = new MenuItem
                     {
                         Header = "_" + s.QP,
-                        CommandTarget = vieer
+                        CommandTarget = viewer
                     };
-                    lastSessionInfo.Items.Add(item3);
-                    item3.Click += (sender1, e1) => {
+                    lastSessionInfo.Items.Add(historyItem);
+                    historyItem.Click += (sender1, e1) => {
                         var last = QPItem.Orders.LastOrDefault(i => i.QP == s.QP);
                         if (last != null)
                         {
@@ -116,7 +116,7 @@ namespace SolnoDex.Views
             var tradeHistoryMenuItem = new MenuItem
             {
                 Header = "Orders history",
-                CommandTarget = vieer
+                CommandTarget = viewer
             };
             // Only exchanges whose name contains "H" are listed. An API that is neither
             // HitBTCUtils nor BithumbUtils is cast to HuobiUtils, and data is null if that cast
