@@ -28,23 +28,23 @@ namespace SolnoDex
         {
             try
             {
-                Process proceses = null;
+                Process target = null;
                 var processes = Process.GetProcesses();
                 foreach (Process p in processes)
                 {
                     if (p.ProcessName.ToLower().Contains(pName))
                     {
-                        proceses = p;
+                        target = p;
                         break;
                     }
 
                 }
 
-                if (proceses != null)
+                if (target != null)
                 {
-                    if (proceses.Responding)
+                    if (target.Responding)
                     {
-                        proceses.Kill();
+                        target.Kill();
                     }
                 }
             }

@@ -29,7 +29,7 @@ namespace SolnoDex
         /// </summary>
         internal static string Serialize(object pObject)
         {
-            var YourSerializer = JsonSerializer.Create();
+            var serializer = JsonSerializer.Create();
             StringBuilder sb = new StringBuilder(256);
             for (int i = 0; i < 2; i++)
             {
@@ -40,7 +40,7 @@ namespace SolnoDex
                     try
                     {
                         // The break skips the pause once serialization succeeds.
-                        YourSerializer.Serialize(jw, pObject);
+                        serializer.Serialize(jw, pObject);
                         break;
                     }
                     catch when (i == 0)

@@ -125,14 +125,14 @@ namespace setsynctime
 
                         using (StreamReader reader = new StreamReader(pipeServer))
                         {
-                            string pUnix = reader.ReadLine();
-                            if (!string.IsNullOrEmpty(pUnix))
+                            string unixTime = reader.ReadLine();
+                            if (!string.IsNullOrEmpty(unixTime))
                             {
-                                Console.WriteLine(DateTime.Now.ToString() + ": " + pUnix);
+                                Console.WriteLine(DateTime.Now.ToString() + ": " + unixTime);
 
-                                if (long.TryParse(pUnix, out long UnixTimeRes) && UnixTimeRes >= DateTimeOffset.MinValue.ToUnixTimeMilliseconds() && UnixTimeRes <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
+                                if (long.TryParse(unixTime, out long unixMilliseconds) && unixMilliseconds >= DateTimeOffset.MinValue.ToUnixTimeMilliseconds() && unixMilliseconds <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())
                                 {
-                                    DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(UnixTimeRes).UtcDateTime;
+                                    DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(unixMilliseconds).UtcDateTime;
                                     Console.WriteLine(DateTime.Now.ToString() + ": " + dt.ToString());
 
                                     SetTime(dt);
