@@ -128,11 +128,9 @@ internal class BybitUtils : StockAPI {
 
         private void Say(string pMessage) {
 
-            string msg = pMessage;
-
             Console.WriteLine(pMessage);
             OnMessage?.Invoke(this, new StringEventArgs { Data = pMessage });
-            log.Trace(msg);
+            log.Trace(pMessage);
         }
         private void SayError(Exception pException, string pMethodName) {
             if (pException == null) {
@@ -173,9 +171,8 @@ internal class BybitUtils : StockAPI {
             return exchangeInfo;
         }
         private string CreateSignature(string message) {
-            byte[] bt = Hmacsha256(Encoding.UTF8.GetBytes(GetE()), Encoding.UTF8.GetBytes(message));
-            string b = ByteArrayToString(bt);
-            return b;
+            byte[] hash = Hmacsha256(Encoding.UTF8.GetBytes(GetE()), Encoding.UTF8.GetBytes(message));
+            return ByteArrayToString(hash);
         }
         private byte[] Hmacsha256(byte[] keyByte, byte[] messageBytes) {
             using (var hash = new HMACSHA256(keyByte)) {
@@ -486,11 +483,10 @@ internal class BybitUtils : StockAPI {
                         if (ws.IsAlive) {
                             // The auth expiry is set 99 s ahead of the current clock, in
                             // milliseconds, so small clock drift does not reject the login.
-                            var tmpStr = (Balance.GetSeconds()+99) * 1000;// big enough to be accaptable by the server
+                            var expires = (Balance.GetSeconds()+99) * 1000;// big enough to be accaptable by the server
                             // The websocket auth signs the fixed text "GET/realtime" followed by
                             // the same expiry sent in args, using the same key as the REST calls.
-                            var msg = "{\"op\": \"auth\", \"args\": [\"" + Apikey + "\", \"" + tmpStr.ToString() + "\", \"" + CreateSignature("GET/realtime" + tmpStr.ToString()) + "\"]}";
-                            ws.Send(msg);
+                            ws.Send("{\"op\": \"auth\", \"args\": [\"" + Apikey + "\", \"" + expires.ToString() + "\", \"" + CreateSignature("GET/realtime" + expires.ToString()) + "\"]}");
 
                             // The ping loop runs only while this socket is alive and no reconnect
                             // has started a newer loop. Pings wait for a successful auth reply,
@@ -750,12 +746,11 @@ internal class BybitUtils : StockAPI {
                 if (Balance.Currencies != null) {
                     try {
                         foreach (var curr in Balance.Currencies) {
-                            var key = curr;
                             // Only currencies named in Balance.Currencies and present in the reply
                             // get an entry. The assets entry for this exchange is replaced as a
                             // whole.
-                            if (tmp.Contains("\"" + key + "\"")) {
-                                d.Add(key, new BalanceElements { free = GetFreeBalance(tmp, key) });
+                            if (tmp.Contains("\"" + curr + "\"")) {
+                                d.Add(curr, new BalanceElements { free = GetFreeBalance(tmp, curr) });
                             }
                         }
                         Balance.Assets[ExchangeName] = new ExchangeBalances { balances = d, updatedAt = Balance.DateTimeISO() };
