@@ -322,26 +322,26 @@ internal class BybitUtils : StockAPI {
             decimal vol = Math.Abs(pVolume);
             var price = pPrice.ToString(CultureInfo.InvariantCulture);
 
-            var p = GetFilter(pQP);
-            if (!string.IsNullOrWhiteSpace(p.BaseCcy)) {
+            var filter = GetFilter(pQP);
+            if (!string.IsNullOrWhiteSpace(filter.BaseCcy)) {
                 // With filter info the price is fixed to the symbol's price_scale decimals, for
                 // example 2 gives "123.40". Otherwise the invariant-culture value is sent as is.
-                price = pPrice.ToString("F" + p.PricePrecision.ToString(), CultureInfo.InvariantCulture);
+                price = pPrice.ToString("F" + filter.PricePrecision.ToString(), CultureInfo.InvariantCulture);
             }
             // The client order id is the tick count with every '0' removed, reversed and cut to 14
             // digits, followed by the first letter of the user's nickname. Because the digit part
             // never holds a '0', the live feed can turn each '0' in the id prefix back into '_'
             // without touching this part.
-            string ordel_link_id = new string((DateTime.Now.Ticks.ToString().Replace("0", "").Reverse()).Take(14).ToArray()) + GetFirstUserNameChar();
+            string idSuffix = new string((DateTime.Now.Ticks.ToString().Replace("0", "").Reverse()).Take(14).ToArray()) + GetFirstUserNameChar();
             // The pair name is packed into the id prefix: '-' is dropped, the character at index 4
             // is removed and '_' becomes '0'. Ws_OnMessage reverses this by finding "0USD" and
             // reinserting '_' at 4 and '-' at 8, so the two must change together.
-            string postData = pQP.Replace("-", "").Remove(4, 1).Replace("_", "0") + ordel_link_id;
+            string orderLinkId = pQP.Replace("-", "").Remove(4, 1).Replace("_", "0") + idSuffix;
             var resultData = PostRequest("private/linear/order/create", "&symbol=" + GetSymbol(pQP) +
                                                                          "&price=" + price +
                                                                          "&side=" + (pVolume > 0 ? "Buy" : "Sell") +
                                                                          "&reduce_only=" + (pVolume > 0 ? "true" : "false") +
-                                                                         "&order_link_id=" + postData +
+                                                                         "&order_link_id=" + orderLinkId +
                                                                          "&close_on_trigger=false&order_type=Limit" +
                                                                          "&time_in_force=GoodTillCancel" +
                                                                          "&qty=" + Math.Abs(vol).ToString(CultureInfo.InvariantCulture)
@@ -350,28 +350,28 @@ internal class BybitUtils : StockAPI {
                 var order = GetOrder(resultData);
                 // The order is recorded only if the reply echoes the id we sent. Any other reply
                 // returns the id without recording it, while a parse failure returns null.
-                if (order.ClOrdId == postData) {
-                    QPItem.AssignOrder(ExchangeName, postData, order.Price, pQP, pVolume, order.ExecutedQty, null);
+                if (order.ClOrdId == orderLinkId) {
+                    QPItem.AssignOrder(ExchangeName, orderLinkId, order.Price, pQP, pVolume, order.ExecutedQty, null);
                 }
             }
             catch (Exception x) {
                 SayError(x, "PlaceOrder " + pPrice.ToString() + "*" + pVolume.ToString() + " " + pQP);
 
-                postData = null;
+                orderLinkId = null;
             }
 
-            return postData;
+            return orderLinkId;
         }
         private string GetResultToken(string pData) {
             // Both ret_code and result must be present, and ret_code must be exactly 0. Anything
             // else yields an empty string.
             if (!string.IsNullOrWhiteSpace(pData) && pData.Contains("\"ret_code\"") && pData.Contains("\"result\"")) {
-                var tmp = JObject.Parse(pData).SelectToken("$.ret_code");
-                if (tmp != null && tmp.ToString().Trim() == "0") {
+                var retCode = JObject.Parse(pData).SelectToken("$.ret_code");
+                if (retCode != null && retCode.ToString().Trim() == "0") {
                     Connected = true; // GOOD 
-                    var tmp2 = JObject.Parse(pData).SelectToken("$.result");
-                    if (tmp2 != null) {
-                        return tmp2.ToString();
+                    var result = JObject.Parse(pData).SelectToken("$.result");
+                    if (result != null) {
+                        return result.ToString();
                     }
                 }
             }
@@ -442,9 +442,9 @@ internal class BybitUtils : StockAPI {
                 // "$.USDT".
                 var res = JObject.Parse(pParentTokenString).SelectToken("$." + pCurrency);
                 if (res != null) {
-                    var str = res.ToString();
-                    if (!string.IsNullOrWhiteSpace(str) && str.Contains("available_balance")) {
-                        return (decimal)JObject.Parse(str).SelectToken("$.available_balance");
+                    var balanceJson = res.ToString();
+                    if (!string.IsNullOrWhiteSpace(balanceJson) && balanceJson.Contains("available_balance")) {
+                        return (decimal)JObject.Parse(balanceJson).SelectToken("$.available_balance");
                     }
                 }
             }
@@ -539,16 +539,16 @@ internal class BybitUtils : StockAPI {
                     return;
                 }
                 Say(json);
-                var tmp = JObject.Parse(json).SelectToken("$.data");
-                if (tmp != null) {
-                    var data = JsonConvert.DeserializeObject<Order[]>(tmp.ToString());
+                var dataToken = JObject.Parse(json).SelectToken("$.data");
+                if (dataToken != null) {
+                    var data = JsonConvert.DeserializeObject<Order[]>(dataToken.ToString());
                     if (data != null) {
                         foreach (var order in data) {
                             if (!string.IsNullOrWhiteSpace(order.State)) {
-                                var p = order.ClOrdId.IndexOf("0USD");
+                                var usdIndex = order.ClOrdId.IndexOf("0USD");
                                 // The prefix is recovered only when "0USD" sits after index 9.
                                 // Otherwise qp is null and the event carries no pair.
-                                var qp = p > 9 ? order.ClOrdId.Substring(0, p + 4).Replace('0', '_').Insert(8, "-").Insert(4, "_") : null;
+                                var qp = usdIndex > 9 ? order.ClOrdId.Substring(0, usdIndex + 4).Replace('0', '_').Insert(8, "-").Insert(4, "_") : null;
 								var curr = GetSymbol(qp);
                                 var sts = order.State.ToLower().Trim();
                                 if (sts == "rejected" || sts == "cancelled") {
@@ -585,11 +585,11 @@ internal class BybitUtils : StockAPI {
                 // sets it again.
                 Connected = false;
                 var key = "USDT";
-                var tmp = GetResultToken(GetRequest("v2/private/wallet/balance", "&coin=" + key));
-                if (!string.IsNullOrWhiteSpace(tmp)) {
+                var wallet = GetResultToken(GetRequest("v2/private/wallet/balance", "&coin=" + key));
+                if (!string.IsNullOrWhiteSpace(wallet)) {
                     // As the comment above says, the limit assumes 10× the free USDT. For example,
                     // 1000 USDT at a price of 50000 allows 0.2 units.
-                    pAvailable = (10 * GetFreeBalance(tmp, key)) / pPrice;
+                    pAvailable = (10 * GetFreeBalance(wallet, key)) / pPrice;
                 }
             }
             // The check is strict, so an exact match of available and needed counts as not enough.
@@ -602,14 +602,14 @@ internal class BybitUtils : StockAPI {
         internal override bool BalanceIsEnoughToBuy(string pSymbol, decimal pNeededVolume, out decimal pAvailable) {
             pAvailable = 0.00m;
             Connected = false;
-            var tmp = GetResultToken(GetRequest("private/linear/position/list", "&symbol=" + GetSymbol(pSymbol)));
-            if (!string.IsNullOrWhiteSpace(tmp)) {
+            var positions = GetResultToken(GetRequest("private/linear/position/list", "&symbol=" + GetSymbol(pSymbol)));
+            if (!string.IsNullOrWhiteSpace(positions)) {
                 try {
                     // FirstOrDefault on a struct array gives a default with a null Side when no
                     // sell position exists. The next check then leaves pAvailable at 0.
-                    var po = (JsonConvert.DeserializeObject<Position[]>(tmp).Where(x => x.Side?.ToLower() == "sell")).FirstOrDefault();
-                    if (po.Side?.ToLower() == "sell") {
-                        pAvailable = po.Free_qty;
+                    var position = (JsonConvert.DeserializeObject<Position[]>(positions).Where(x => x.Side?.ToLower() == "sell")).FirstOrDefault();
+                    if (position.Side?.ToLower() == "sell") {
+                        pAvailable = position.Free_qty;
                     }
                 }
                 catch (Exception x) {
@@ -652,11 +652,11 @@ internal class BybitUtils : StockAPI {
                     }
 
                     if (!string.IsNullOrWhiteSpace(depositHistoryAll) && depositHistoryAll.Contains("result") && depositHistoryAll.Contains("data") && depositHistoryAll.Contains("ret_msg") && depositHistoryAll.ToUpper().Contains("\"OK\"")) {
-                        var tmp = JObject.Parse(depositHistoryAll).SelectToken("$.result.data");
-                        if (tmp != null) {
+                        var records = JObject.Parse(depositHistoryAll).SelectToken("$.result.data");
+                        if (records != null) {
                             Connected = true; // GOOD 
                             try {
-                                var data = JsonConvert.DeserializeObject<DWItem[]>(tmp.ToString());
+                                var data = JsonConvert.DeserializeObject<DWItem[]>(records.ToString());
                                 if (data != null) {
                                     foreach (var de in data) {
                                         if(i<2) { // first 2 calls
@@ -738,22 +738,22 @@ internal class BybitUtils : StockAPI {
         }
         internal override bool GetBalances() {
             Connected = false;
-            var tmp = GetResultToken(GetRequest("v2/private/wallet/balance", null));
-            if (!string.IsNullOrWhiteSpace(tmp))
+            var wallet = GetResultToken(GetRequest("v2/private/wallet/balance", null));
+            if (!string.IsNullOrWhiteSpace(wallet))
             {
                 Connected = true; // GOOD 
-                var d = new Dictionary<string, BalanceElements>();
+                var currencyBalances = new Dictionary<string, BalanceElements>();
                 if (Balance.Currencies != null) {
                     try {
                         foreach (var curr in Balance.Currencies) {
                             // Only currencies named in Balance.Currencies and present in the reply
                             // get an entry. The assets entry for this exchange is replaced as a
                             // whole.
-                            if (tmp.Contains("\"" + curr + "\"")) {
-                                d.Add(curr, new BalanceElements { free = GetFreeBalance(tmp, curr) });
+                            if (wallet.Contains("\"" + curr + "\"")) {
+                                currencyBalances.Add(curr, new BalanceElements { free = GetFreeBalance(wallet, curr) });
                             }
                         }
-                        Balance.Assets[ExchangeName] = new ExchangeBalances { balances = d, updatedAt = Balance.DateTimeISO() };
+                        Balance.Assets[ExchangeName] = new ExchangeBalances { balances = currencyBalances, updatedAt = Balance.DateTimeISO() };
                     }
                     catch (Exception x) {
                         SayError(x, "GetBalances");
