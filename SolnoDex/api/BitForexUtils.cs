@@ -158,10 +158,10 @@ namespace SolnoDex.api
             await CreateConnection();
             // Throttle to at most one request per second. The sleep is capped at 500 ms, so two
             // calls 0.2 s apart wait 500 ms, not 800 ms.
-            double wait = (DateTime.Now - this.lastRequestTime).TotalSeconds;
-            if (wait < 1)
+            double elapsed = (DateTime.Now - this.lastRequestTime).TotalSeconds;
+            if (elapsed < 1)
             {
-                System.Threading.Thread.Sleep((int)Math.Min(1000 - 1000 * wait, 500));
+                System.Threading.Thread.Sleep((int)Math.Min(1000 - 1000 * elapsed, 500));
             }
             this.lastRequestTime = DateTime.Now;
             try
@@ -180,11 +180,11 @@ namespace SolnoDex.api
                     byte[] data = await response.Content.ReadAsByteArrayAsync();
                     string result = Encoding.UTF8.GetString(data, 0, data.Length);
                     Say(pMethod + pParameters + "> " + result);
-                    string s = result.Replace(" ", "").Replace("\"", "");
+                    string compact = result.Replace(" ", "").Replace("\"", "");
                     // Quotes and spaces are stripped first so that the code check matches however
                     // the JSON is formatted. On code 10204 the call waits 2 s and retries with a
                     // fresh nonce. The retry is recursive and has no limit.
-                    if (s.Contains("success:false") && s.Contains("code:10204"))
+                    if (compact.Contains("success:false") && compact.Contains("code:10204"))
                     {
                         System.Threading.Thread.Sleep(2000);
                         return await PostRequest(pMethod, pParameters);
@@ -331,10 +331,10 @@ namespace SolnoDex.api
                     ExchangeInfo fil = Filters.FirstOrDefault(x => x.Symbol == symbol);
                     // A zero or missing minimum falls back to the base rule instead of accepting
                     // any volume.
-                    decimal v = fil.MinOrderAmount;
-                    if (v > 0)
+                    decimal minAmount = fil.MinOrderAmount;
+                    if (minAmount > 0)
                     {
-                        return (pVolume >= v);
+                        return (pVolume >= minAmount);
                     }
                 }
                 catch { }
@@ -393,10 +393,10 @@ namespace SolnoDex.api
                 {
                     AccountDetails[] all = JsonConvert.DeserializeObject<AccountDetails[]>(data.ToString());
                     // Matching is by uppercase code against Balance.Currencies.
-                    IEnumerable<AccountDetails> fiatList = all.Where(x => models.Balance.Currencies.Contains(x.Asset.ToUpper()));
+                    IEnumerable<AccountDetails> tracked = all.Where(x => models.Balance.Currencies.Contains(x.Asset.ToUpper()));
                     Connected = true;
-                    Dictionary<string, models.BalanceElements> src = new Dictionary<string, models.BalanceElements>(fiatList.Count());
-                    foreach (AccountDetails c in fiatList)
+                    Dictionary<string, models.BalanceElements> src = new Dictionary<string, models.BalanceElements>(tracked.Count());
+                    foreach (AccountDetails c in tracked)
                     {
                         src.Add(c.Asset.ToUpper(), new models.BalanceElements { free = c.Free, locked = c.Locked });
                         // The probe currency ends up as the last asset with a positive free
@@ -429,8 +429,8 @@ namespace SolnoDex.api
         {
             if (!pOrder.UnknownOrderSent)
             {
-                string p = "&orderId=" + pOrder.OrderID + "&symbol=" + GetSymbol(pOrder.QP);
-                string result = PostRequest("trade/cancelOrder", p).GetAwaiter().GetResult();
+                string parameters = "&orderId=" + pOrder.OrderID + "&symbol=" + GetSymbol(pOrder.QP);
+                string result = PostRequest("trade/cancelOrder", parameters).GetAwaiter().GetResult();
                 // This is a loose text match. After an accepted cancel the order is re-read, and
                 // anything other than state 3 or 4 throws with the raw response.
                 if (result.Contains("true"))
