@@ -164,13 +164,13 @@ namespace SolnoDex.api
             // first '0' in the id is then the one that replaced "_USD", and the fill handler
             // relies on that to recover the pair. The reversed digits put the fastest-changing
             // ticks first, and at most 14 are kept.
-            string bar = new string(DateTime.Now.Ticks.ToString().Replace("0", "").Reverse().Take(14).ToArray())
+            string suffix = new string(DateTime.Now.Ticks.ToString().Replace("0", "").Reverse().Take(14).ToArray())
 	            + GetFirstUserNameChar();
 
 	        // Dashes are removed, the character at index 4 is dropped and "_USD" becomes "0".
 	        // Ws_OnMessage undoes this with Insert(8, "-") and Insert(4, "_"), so both methods
 	        // must change together.
-	        return pQP.Replace("-", "").Remove(4, 1).Replace("_USD", "0") + bar;
+	        return pQP.Replace("-", "").Remove(4, 1).Replace("_USD", "0") + suffix;
         }
         
         private bool PrepareRequest(string pMethod, string pPath, string pQuery = null)
@@ -188,23 +188,23 @@ namespace SolnoDex.api
 	                
                     // The exchange expects milliseconds, so whole seconds get three zeros
                     // appended.
-                    string foo = Balance.GetSeconds().ToString() + "000";
+                    string timestamp = Balance.GetSeconds().ToString() + "000";
                     // The signed string must list the query parameters, including signTimestamp,
                     // in sorted order. Sorting here keeps the signature matching whatever order
                     // callers pass them in.
-                    string bar = string.Join("&", ((string.IsNullOrWhiteSpace(pQuery) ? "" : pQuery + "&")
-                            + "signTimestamp=" + foo).Split('&').OrderBy(x => x));
+                    string parameters = string.Join("&", ((string.IsNullOrWhiteSpace(pQuery) ? "" : pQuery + "&")
+                            + "signTimestamp=" + timestamp).Split('&').OrderBy(x => x));
                     // The payload is the method, a newline, the path with a leading slash, a
                     // newline, then the sorted parameters, e.g.
                     // "GET\n/feeinfo\nsignTimestamp=1700000000000".
-                    string baz = pMethod + "\n/" + pPath + "\n" + bar;
+                    string payload = pMethod + "\n/" + pPath + "\n" + parameters;
 
                     // Headers live on the shared client, so they are cleared and rebuilt for every
                     // request.
                     client.DefaultRequestHeaders.Clear();
                     client.DefaultRequestHeaders.Add("key", Apikey);
-                    client.DefaultRequestHeaders.Add("signature", GetSignedString(baz));
-                    client.DefaultRequestHeaders.Add("signTimestamp", foo);
+                    client.DefaultRequestHeaders.Add("signature", GetSignedString(payload));
+                    client.DefaultRequestHeaders.Add("signTimestamp", timestamp);
                     return true;
                 }
             catch (Exception ex)
@@ -553,8 +553,8 @@ namespace SolnoDex.api
 
                     string clOrdID = GenerateClientOrderId(pQP);
                     NumberFormatInfo nmbrF = new NumberFormatInfo() { NumberDecimalSeparator = "." };
-                    decimal foo = Math.Abs(pVolume);
-                    string volume = foo.ToString(nmbrF);
+                    decimal absVolume = Math.Abs(pVolume);
+                    string volume = absVolume.ToString(nmbrF);
                     string price = pPrice.ToString(nmbrF);
                     ExchangeInfo filt = GetFilter(pQP);
                     if (!string.IsNullOrWhiteSpace(filt.BaseCcy))
@@ -566,10 +566,10 @@ namespace SolnoDex.api
                             // exceeds the one asked for, often the whole balance. With precision 2,
                             // 1.2399 becomes "1.23", while a buy formatted with F2 would become "1.24".
                             decimal step = (decimal)Math.Pow(10, filt.Lot_size_filter.AmountPrecision);
-                            volume = (Math.Truncate(foo * step) / step).ToString("F" + filt.Lot_size_filter.AmountPrecision, nmbrF);
+                            volume = (Math.Truncate(absVolume * step) / step).ToString("F" + filt.Lot_size_filter.AmountPrecision, nmbrF);
                         }
                         else
-                            volume = foo.ToString("F" + filt.Lot_size_filter.AmountPrecision, nmbrF);
+                            volume = absVolume.ToString("F" + filt.Lot_size_filter.AmountPrecision, nmbrF);
                     }
                     try
                     {
@@ -700,30 +700,30 @@ namespace SolnoDex.api
                 string result = GetRequest("accounts/balances");
                 if (!string.IsNullOrWhiteSpace(result))
                 {
-                    JArray foo = JArray.Parse(result);
-                    if (foo != null && foo.Count() > 0)
+                    JArray accounts = JArray.Parse(result);
+                    if (accounts != null && accounts.Count() > 0)
                     {
                         Connected = true;
                         Dictionary<string, BalanceElements> localAssets = new Dictionary<string, BalanceElements>();
-                        foreach (JToken bar in foo)
+                        foreach (JToken account in accounts)
                         {
-                            string baz = bar?.ToString();
-                            if (!string.IsNullOrWhiteSpace(baz) && baz.Contains("balances"))
+                            string accountJson = account?.ToString();
+                            if (!string.IsNullOrWhiteSpace(accountJson) && accountJson.Contains("balances"))
                             {
-                                AccountDetails[] balancesArr = JsonConvert.DeserializeObject<AccountDetails[]>(((JToken)((JContainer)JObject.Parse(baz)).SelectToken("$.balances")).ToString());
+                                AccountDetails[] balancesArr = JsonConvert.DeserializeObject<AccountDetails[]>(JObject.Parse(accountJson).SelectToken("$.balances").ToString());
                                 if (balancesArr != null)
                                     foreach (AccountDetails balance in balancesArr.Where(x => Balance.Currencies.Contains(STR2XLM(x.Asset))))
                                     {
-                                        string foo3 = STR2XLM(balance.Asset);
-                                        if (localAssets.ContainsKey(foo3))
+                                        string asset = STR2XLM(balance.Asset);
+                                        if (localAssets.ContainsKey(asset))
                                         {
-                                            BalanceElements foo4 = localAssets[foo3];
-                                            foo4.free += balance.Free;
-                                            foo4.locked += balance.Locked;
-                                            localAssets[foo3] = foo4;
+                                            BalanceElements assetBalance = localAssets[asset];
+                                            assetBalance.free += balance.Free;
+                                            assetBalance.locked += balance.Locked;
+                                            localAssets[asset] = assetBalance;
                                         }
                                         else
-                                            localAssets.Add(foo3, new BalanceElements() { free = balance.Free, locked = balance.Locked });
+                                            localAssets.Add(asset, new BalanceElements() { free = balance.Free, locked = balance.Locked });
                                         // This map is keyed by the exchange's own asset code,
                                         // which is why lookups go through XLM2STR first. An asset
                                         // repeated across accounts is summed, as above.
@@ -772,17 +772,17 @@ namespace SolnoDex.api
                     if (result != null)
                     {
                         string[] res = new string[2];
-                        DepositsWithdrawals foo = JsonConvert.DeserializeObject<DepositsWithdrawals>(result);
-                        IEnumerable<DepositIn> foo2 = foo.Deposits.Where(item => item.Status.ToUpper().StartsWith("COMPLETE"));
-                        int total = foo2.Count();
+                        DepositsWithdrawals history = JsonConvert.DeserializeObject<DepositsWithdrawals>(result);
+                        IEnumerable<DepositIn> deposits = history.Deposits.Where(item => item.Status.ToUpper().StartsWith("COMPLETE"));
+                        int total = deposits.Count();
                         if (total > 0)
                         {
-                            Dictionary<string, HistoryItem> dicF = new Dictionary<string, HistoryItem>(foo2.Count());
-                            foreach (DepositIn item in foo2)
+                            Dictionary<string, HistoryItem> historyItems = new Dictionary<string, HistoryItem>(deposits.Count());
+                            foreach (DepositIn item in deposits)
                             {
                                 // The key is an MD5 of id plus timestamp, so the same record
                                 // always gets the same key across calls.
-                                dicF.Add(ComputeMd5(item.DepositNumber + item.Timestamp), new HistoryItem()
+                                historyItems.Add(ComputeMd5(item.DepositNumber + item.Timestamp), new HistoryItem()
                                 {
                                     amount = item.Amount,
                                     symbol = item.Currency,
@@ -790,16 +790,16 @@ namespace SolnoDex.api
 	                                type = "deposit"
                                 });
                             }
-                            res[0] = JsonSerialize.Serialize(dicF);
+                            res[0] = JsonSerialize.Serialize(historyItems);
                         }
-                        IEnumerable<Withdrawal> foo4 = foo.Withdrawals.Where(item => item.Status.ToUpper().StartsWith("COMPLETE"));
-                        total = foo4.Count();
+                        IEnumerable<Withdrawal> withdrawals = history.Withdrawals.Where(item => item.Status.ToUpper().StartsWith("COMPLETE"));
+                        total = withdrawals.Count();
                         if (total > 0)
                         {
-                            Dictionary<string, HistoryItem> dicF = new Dictionary<string, HistoryItem>(foo4.Count());
-                            foreach (Withdrawal item in foo4)
+                            Dictionary<string, HistoryItem> historyItems = new Dictionary<string, HistoryItem>(withdrawals.Count());
+                            foreach (Withdrawal item in withdrawals)
                             {
-                                dicF.Add(ComputeMd5(item.Id + item.Timestamp), new HistoryItem()
+                                historyItems.Add(ComputeMd5(item.Id + item.Timestamp), new HistoryItem()
                                 {
                                     amount = item.Amount,
                                     symbol = item.Currency.Length > 4 ? item.Currency.Substring(0, 4) : item.Currency,
@@ -807,7 +807,7 @@ namespace SolnoDex.api
 	                                type = "withdrawal"
                                 });
                             }
-                            res[1] = JsonSerialize.Serialize(dicF);
+                            res[1] = JsonSerialize.Serialize(historyItems);
                         }
                         historySent = DateTime.Now;
                         return res;
@@ -839,13 +839,13 @@ namespace SolnoDex.api
         internal override string Sell(string pQP, decimal pVolume, decimal pPrice)
         {
             decimal realVolume = pVolume;
-            string foo = GetSymbol(pQP);
-            string bar = XLM2STR(foo.Substring(0, foo.IndexOf('_')));
+            string symbol = GetSymbol(pQP);
+            string currency = XLM2STR(symbol.Substring(0, symbol.IndexOf('_')));
             // A sell up to 0.1% above the known balance is clamped to the balance. For example,
             // 100.05 against a balance of 100 sells 100.
-            if (BalancesSent && balances.ContainsKey(bar) && realVolume > balances[bar]
-                && realVolume <= balances[bar] * 1.001M)// to avoid any floating number problem
-                realVolume = balances[bar];
+            if (BalancesSent && balances.ContainsKey(currency) && realVolume > balances[currency]
+                && realVolume <= balances[currency] * 1.001M)// to avoid any floating number problem
+                realVolume = balances[currency];
 
             return PlaceOrder(pQP, -realVolume, pPrice);
         }
