@@ -110,7 +110,7 @@ namespace SolnoDex.api
         private string PlaceOrder(string pSymbol, decimal pVolume, decimal pPrice)
         {
             var symbol = GetSymbol(pSymbol);
-            var str1 = pVolume > 0.0m ? "buy" : "sell";
+            var side = pVolume > 0.0m ? "buy" : "sell";
             var pricePpn = pPrice;
             var volumeAbs = Math.Abs(pVolume);
             // Only the buy amount is divided by the fee multiplier. OrderExecution multiplies buy
@@ -133,7 +133,7 @@ namespace SolnoDex.api
 
             // Orders are sent as daily and fill-or-kill, so an order fills in full at once or not
             // at all.
-            var result = PostRequest(str1 + "/" + symbol,
+            var result = PostRequest(side + "/" + symbol,
                 "amount=" + volumeAbs.ToString(CultureInfo.InvariantCulture) + "&price=" +
                 pricePpn.ToString(CultureInfo.InvariantCulture) + "&daily_order=True&fok_order=True").GetAwaiter()
                 .GetResult();
@@ -198,11 +198,11 @@ namespace SolnoDex.api
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(secret);
-                var actual = Encoding.UTF8.GetBytes(queryString);
-                using (var hmacshA256 = new HMACSHA256(bytes))
+                var messageBytes = Encoding.UTF8.GetBytes(queryString);
+                using (var hmac = new HMACSHA256(bytes))
                 // Output is lowercase hex of the HMAC-SHA256 digest, with no dashes. Any failure
                 // yields an empty signature.
-                return BitConverter.ToString(hmacshA256.ComputeHash(actual)).Replace("-", "").ToLower();
+                return BitConverter.ToString(hmac.ComputeHash(messageBytes)).Replace("-", "").ToLower();
             }
             catch
             {
@@ -214,27 +214,27 @@ namespace SolnoDex.api
         private async Task<string> PostRequest(string pMethod, string pParameters)
         {
             await CreateConnection();
-            var str1 = "BITSTAMP " + Apikey;
+            var auth = "BITSTAMP " + Apikey;
             var queryParams = APIENDPOINT + pMethod + "/";
-            var str2 = "application/x-www-form-urlencoded";
+            var contentType = "application/x-www-form-urlencoded";
             var uuid4 = Guid.NewGuid().ToString();
             // The timestamp is in milliseconds since the Unix epoch, UTC. The same string goes
             // into the signed text and the X-Auth-Timestamp header.
-            var str3 = ((long) (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
-            var str4 = "v2";
+            var timestamp = ((long) (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
+            var version = "v2";
             // The signed text joins auth value, method, host, path, content type (only when there
             // is a body), nonce, timestamp, version and body in this exact order. Any change here
             // or in the header values makes the signature fail.
-            var queryString = str1 + "POST" + httpClient.BaseAddress.Host + queryParams + (pParameters != null ? str2 : "") + uuid4 + str3 + str4 +
+            var queryString = auth + "POST" + httpClient.BaseAddress.Host + queryParams + (pParameters != null ? contentType : "") + uuid4 + timestamp + version +
                               pParameters;
             // Headers live on the shared client, so they are cleared and set again for every
             // request. This keeps old nonces and signatures from being sent twice.
             httpClient.DefaultRequestHeaders.Clear();
-            httpClient.DefaultRequestHeaders.Add("X-Auth", str1);
+            httpClient.DefaultRequestHeaders.Add("X-Auth", auth);
             httpClient.DefaultRequestHeaders.Add("X-Auth-Signature", CreateSignature(queryString, Secret));
             httpClient.DefaultRequestHeaders.Add("X-Auth-Nonce", uuid4);
-            httpClient.DefaultRequestHeaders.Add("X-Auth-Timestamp", str3);
-            httpClient.DefaultRequestHeaders.Add("X-Auth-Version", str4);
+            httpClient.DefaultRequestHeaders.Add("X-Auth-Timestamp", timestamp);
+            httpClient.DefaultRequestHeaders.Add("X-Auth-Version", version);
             StringContent stringContent = null;
             // A null parameter string posts no body and no content type. The signed text then has
             // no content type and nothing appended after the version.
@@ -334,9 +334,9 @@ namespace SolnoDex.api
                                 var dateTime = jobject.SelectToken("$.datetime").ToString();
                                 foreach (var currency in Balance.Currencies)
                                 {
-                                    var token1 = jobject.SelectToken("$." + currency.ToLower());
+                                    var amountToken = jobject.SelectToken("$." + currency.ToLower());
                                     decimal result;
-                                    if (token1 != null && decimal.TryParse(token1.ToString(), out result) && result > 0.0m)
+                                    if (amountToken != null && decimal.TryParse(amountToken.ToString(), out result) && result > 0.0m)
                                     {
                                         // Each entry is keyed by the MD5 of id plus datetime.
                                         source.Add(ComputeMd5(jobject.SelectToken("$.id") + dateTime),
@@ -401,11 +401,11 @@ namespace SolnoDex.api
                 try
                 {
                     var info = Filters.FirstOrDefault(x => x.Symbol == symbol);
-                    var decimal1 = info.MinNotional;
+                    var minNotional = info.MinNotional;
                     // A missing or zero minimum falls back to 25. A pair absent from Filters also
                     // gets 25.
-                    var num = decimal1 > 0.0M ? decimal1 : 25.0M;
-                    return pVolume * pPrice >= num;
+                    var minimum = minNotional > 0.0M ? minNotional : 25.0M;
+                    return pVolume * pPrice >= minimum;
                 }
                 catch
                 {
@@ -463,10 +463,10 @@ namespace SolnoDex.api
                         foreach (var keyValuePair in source)
                             if (keyValuePair.Key.Contains("reserved") || keyValuePair.Key.Contains("available"))
                             {
-                                var num = keyValuePair.Key.IndexOf("_");
-                                if (num > 0)
+                                var separatorIndex = keyValuePair.Key.IndexOf("_");
+                                if (separatorIndex > 0)
                                 {
-                                    var key = keyValuePair.Key.Substring(0, num).ToUpper();
+                                    var key = keyValuePair.Key.Substring(0, separatorIndex).ToUpper();
                                     if (!dictionary.ContainsKey(key))
                                         dictionary[key] = default;
                                     var be = dictionary[key];
@@ -519,7 +519,7 @@ namespace SolnoDex.api
 
         internal override decimal OrderExecution(QPItem pOrder)
         {
-            var num = 0.0m;
+            var executedVolume = 0.0m;
             // A zero original volume skips the request and reports no execution.
             if (pOrder.OriginalVolume != 0.0m)
             {
@@ -544,26 +544,26 @@ namespace SolnoDex.api
                                 // read under the pair's symbol with "usd" removed, e.g. "btcusd"
                                 // gives "btc", so this assumes USD-quoted pairs.
                                 var symbol = GetSymbol(pOrder.QP).Replace("usd", "");
-                                var num2 = 0.0m;
+                                var usdAmount = 0.0m;
                                 foreach (var jtoken in array)
                                 {
-                                    var source = decimal.Parse(jtoken.SelectToken("$." + symbol).ToString(),
+                                    var tradeAmount = decimal.Parse(jtoken.SelectToken("$." + symbol).ToString(),
                                         CultureInfo.InvariantCulture);
-                                    num += source;
-                                    num2 += decimal.Parse(jtoken.SelectToken("$.usd").ToString(),
+                                    executedVolume += tradeAmount;
+                                    usdAmount += decimal.Parse(jtoken.SelectToken("$.usd").ToString(),
                                         CultureInfo.InvariantCulture);
                                 }
 
-                                if (num > 0.0m)
+                                if (executedVolume > 0.0m)
                                 {
                                     // The average fill price is total USD over total base amount.
                                     // Fills of 0.5 for 5000 usd and 0.5 for 5050 usd give 10050 /
                                     // 1.0 = 10050.
-                                    pOrder.Price = num2 / num;
+                                    pOrder.Price = usdAmount / executedVolume;
                                     // Buys are scaled back up by the fee multiplier, undoing the
                                     // division in PlaceOrder. Sells come back negative, so the
                                     // sign of the result follows the side of the order.
-                                    num *= pOrder.OriginalVolume >= 0 ? volumeFeeMultiplier : -1m;
+                                    executedVolume *= pOrder.OriginalVolume >= 0 ? volumeFeeMultiplier : -1m;
                                 }
                             }
                         }
@@ -575,7 +575,7 @@ namespace SolnoDex.api
                 }
             }
 
-            return num;
+            return executedVolume;
         }
 
         internal override string Buy(string pQP, decimal pVolume, decimal pPrice)
