@@ -34,7 +34,7 @@ namespace SolnoDex.api
         DateTime lastHB = DateTime.MinValue;
         bool isAuthenticated;
         DateTime lastTimeGetExchangeInfo;
-        DateTime lastTimeError10002;
+        DateTime lastTimeError9002;
         /// <summary>
         /// This is the share of a bought amount kept after the taker fee. It is refreshed from the
         /// BTC coin config and from websocket fills. PlaceOrder, OrderExecution and
@@ -96,10 +96,10 @@ namespace SolnoDex.api
 
         byte[] GetHashSHA256(string pContent)
         {
-            using (HMACSHA256 myhmacsha512 = new HMACSHA256(Encoding.UTF8.GetBytes(Secret)))
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(Secret)))
             {
                 byte[] byteArray = Encoding.UTF8.GetBytes(pContent);
-                return myhmacsha512.ComputeHash(byteArray);
+                return hmac.ComputeHash(byteArray);
             }
         }
 
@@ -153,9 +153,9 @@ namespace SolnoDex.api
             OnMessage?.Invoke(this, new StringEventArgs() { Data = pMessage });
             if (pMessage.Contains("\"9002\""))
             {
-                if((DateTime.Now - lastTimeError10002).TotalHours > 1)
+                if((DateTime.Now - lastTimeError9002).TotalHours > 1)
                 {
-                    lastTimeError10002 = DateTime.Now;
+                    lastTimeError9002 = DateTime.Now;
                     preLog += " " + Apikey;
                 }
                 else return;
