@@ -56,8 +56,8 @@ namespace SolnoDex.api
         {
             try
             {
-                var req = await client.GetAsync(API_URL + "/spot/config").ConfigureAwait(false);
-                var res = await req.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var response = await client.GetAsync(API_URL + "/spot/config").ConfigureAwait(false);
+                var res = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (res.Contains("data") && res.Contains("spotConfig"))
                 {
                     string data = JObject.Parse(res).SelectToken("$.data").ToString();
@@ -203,12 +203,12 @@ namespace SolnoDex.api
                     {
                         lsParams.Add(oneparam);
                     }
-                string signature = string.Join("&", lsParams);
+                string stringToSign = string.Join("&", lsParams);
 
                 // The body repeats apiKey, msgNo, timestamp and version exactly as they were
                 // signed. Changing one here without changing it above would break the signature.
                 var queryBody = new StringContent("{\"apiKey\" : \"" + Apikey + "\"," + pParameters +
-                    ",\"msgNo\":\"1234567890\",\"timestamp\":" + timestamp + ",\"version\":\"V1.0.0\",\"signature\": \"" + CreateSignature(signature) + "\"}");
+                    ",\"msgNo\":\"1234567890\",\"timestamp\":" + timestamp + ",\"version\":\"V1.0.0\",\"signature\": \"" + CreateSignature(stringToSign) + "\"}");
                 queryBody.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
                 var res = client.PostAsync(API_URL + pMethod, queryBody).GetAwaiter().GetResult();
