@@ -548,10 +548,10 @@ namespace SolnoDex.api
         /// </summary>
         internal override bool CancelOrder(QPItem pOrder)
         {
-            var x = PostRequest("/spot/cancelOrder", "\"orderId\":\"" + pOrder.OrderID + "\",\"symbol\":\"" + GetSymbol(pOrder.QP) + "\"");
-            if (!string.IsNullOrWhiteSpace(x))
+            var response = PostRequest("/spot/cancelOrder", "\"orderId\":\"" + pOrder.OrderID + "\",\"symbol\":\"" + GetSymbol(pOrder.QP) + "\"");
+            if (!string.IsNullOrWhiteSpace(response))
             {
-                if (x.Contains("\"20004\"") || x.Contains("\"20012\"")) pOrder.UnknownOrderSent = true;
+                if (response.Contains("\"20004\"") || response.Contains("\"20012\"")) pOrder.UnknownOrderSent = true;
             }
             return true;
         }
@@ -568,10 +568,10 @@ namespace SolnoDex.api
         internal override decimal OrderExecution(QPItem pOrder)
         {
             decimal result = 0;
-            var x = PostRequest("/spot/singleOrder", "\"orderId\":\"" + pOrder.OrderID + "\",\"symbol\":\"" + GetSymbol(pOrder.QP) + "\"");
-            if (x.Contains("data"))
+            var response = PostRequest("/spot/singleOrder", "\"orderId\":\"" + pOrder.OrderID + "\",\"symbol\":\"" + GetSymbol(pOrder.QP) + "\"");
+            if (response.Contains("data"))
             {
-                var data = JObject.Parse(x).SelectToken("$.data").ToString();
+                var data = JObject.Parse(response).SelectToken("$.data").ToString();
                 if (string.IsNullOrWhiteSpace(data)) pOrder.UnknownOrderSent = true;
                 else
                 {
@@ -700,24 +700,24 @@ namespace SolnoDex.api
                     var transferType = "deposit";
                     for (int loop = 0; loop < 2; loop++)
                     {
-                        var x = PostRequest("/wallet/"+endpoint, "\"start\":" + from.ToString());
-                        if (x.Contains("data"))
+                        var response = PostRequest("/wallet/"+endpoint, "\"start\":" + from.ToString());
+                        if (response.Contains("data"))
                         {
-                            var data = JObject.Parse(x).SelectToken("$.data");
+                            var data = JObject.Parse(response).SelectToken("$.data");
                             if (data != null)
                             {
                                 historySent = DateTime.Now;
                                 try
                                 {
-                                    var withdrawals = JsonConvert.DeserializeObject<TransferHistory[]>(data.ToString()).Where(i => i.Status == status);
-                                    var howmany = withdrawals.Count();
+                                    var matching = JsonConvert.DeserializeObject<TransferHistory[]>(data.ToString()).Where(i => i.Status == status);
+                                    var howmany = matching.Count();
                                     if (howmany > 0)
                                     {
                                         var transfers = new Dictionary<string, HistoryItem>(howmany);
                                         // The MD5 of TxId plus timestamp gives the key. Duplicate
                                         // pairs make Add throw, which empties that slot through
                                         // the catch.
-                                        foreach (var one in withdrawals) transfers.Add(ComputeMd5(one.TxId+one.Timestamp), new HistoryItem() { amount = one.Amount, symbol = one.Asset, createdAt = one.CreatedAt, type = transferType });
+                                        foreach (var one in matching) transfers.Add(ComputeMd5(one.TxId+one.Timestamp), new HistoryItem() { amount = one.Amount, symbol = one.Asset, createdAt = one.CreatedAt, type = transferType });
                                         result[loop] = JsonSerialize.Serialize(transfers);
                                     }
                                 }
