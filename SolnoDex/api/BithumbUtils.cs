@@ -248,15 +248,15 @@ namespace SolnoDex.api
 
                 if (Filters != null)
                 {
-                    var filterer = Filters.FirstOrDefault(x => x.Symbol == symbol);
+                    var filter = Filters.FirstOrDefault(x => x.Symbol == symbol);
                     // FirstOrDefault on a struct yields a default whose Symbol is null, so this
                     // check means a matching filter was found.
-                    if (filterer.Symbol == symbol)
+                    if (filter.Symbol == symbol)
                     {
-                        price = pPrice.ToString("F" + filterer.PricePrecision, CultureInfo.InvariantCulture);
+                        price = pPrice.ToString("F" + filter.PricePrecision, CultureInfo.InvariantCulture);
                         // Flooring rather than rounding keeps the quantity from exceeding the
                         // available amount. A volume that floors to 0 is never sent.
-                        var divisor = (int)Math.Pow(10, filterer.AmountPrecision);
+                        var divisor = (int)Math.Pow(10, filter.AmountPrecision);
                         volume = Math.Floor(volume * divisor) / divisor;
                     }
                 }
@@ -532,8 +532,8 @@ namespace SolnoDex.api
         {
             if (CoinConfigs != null)
             {
-                var filterer = CoinConfigs.FirstOrDefault(x => GetSymbol(pSymbol).StartsWith(x.Name+"-"));
-                if (!String.IsNullOrWhiteSpace(filterer.Name) && filterer.MinQuantity > 0) return filterer.MinQuantity < pVolume;
+                var coinConfig = CoinConfigs.FirstOrDefault(x => GetSymbol(pSymbol).StartsWith(x.Name+"-"));
+                if (!String.IsNullOrWhiteSpace(coinConfig.Name) && coinConfig.MinQuantity > 0) return coinConfig.MinQuantity < pVolume;
             }
             return base.VolumeIsGood(pSymbol, pVolume, pPrice);
         }
