@@ -447,7 +447,7 @@ namespace SolnoDex.api
                         }
                         else if(e.Data.Contains("\"topic\"") && e.Data.Contains("\"ORDER\"") && e.Data.Contains("\"data\""))
                         {
-                            var dataToken = ((JToken)JObject.Parse(e.Data)).SelectToken("$.data");
+                            var dataToken = JObject.Parse(e.Data).SelectToken("$.data");
                             if (dataToken != null)
                             {
                                 var order = JsonConvert.DeserializeObject<OrderWS>(dataToken.ToString());
