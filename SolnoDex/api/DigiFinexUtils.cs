@@ -436,18 +436,18 @@ namespace SolnoDex.api
             // and leaves the order unchanged.
             if (exRes.Contains("data"))
             {
-                var o = JsonConvert.DeserializeObject<Order[]>(JObject.Parse(exRes).SelectToken("$.data").ToString());
-                if (o.Length > 0)
+                var orders = JsonConvert.DeserializeObject<Order[]>(JObject.Parse(exRes).SelectToken("$.data").ToString());
+                if (orders.Length > 0)
                 {
-                    var oo = o[0];
-                    if (oo.ExecutedQty > 0)
+                    var order = orders[0];
+                    if (order.ExecutedQty > 0)
                     {
                         // A sell is reported as negative executed quantity. A buy is multiplied by
                         // volumeFeeMultiplier, which mirrors the division done in PlaceOrder. With
                         // the multiplier at 1, 2.5 sold gives -2.5 and 2.5 bought gives 2.5.
-                        ret = oo.ExecutedQty * (oo.Side.ToLower().Contains("sell") ? -1 : volumeFeeMultiplier);
-                        pOrder.Price = oo.Avg_price;
-                        pOrder.Timestamp = oo.Timestamp;
+                        ret = order.ExecutedQty * (order.Side.ToLower().Contains("sell") ? -1 : volumeFeeMultiplier);
+                        pOrder.Price = order.Avg_price;
+                        pOrder.Timestamp = order.Timestamp;
                     }
                 }
             }
@@ -459,10 +459,10 @@ namespace SolnoDex.api
         {
             pAvailable = 0;
             // Maps the currency name, so "USD" becomes "USDT", before the cache lookup.
-            string p = pSymbol == "USD" ? "USDT" : pSymbol;
+            string currency = pSymbol == "USD" ? "USDT" : pSymbol;
             bool cached;
             lock (lockBalances)
-                cached = balances.TryGetValue(p, out pAvailable);
+                cached = balances.TryGetValue(currency, out pAvailable);
             if (!cached)
             {
                 // A cache miss falls back to the REST balance request and throws if that request
@@ -470,7 +470,7 @@ namespace SolnoDex.api
                 if (GetBalances())
                 {
                     lock (lockBalances)
-                        balances.TryGetValue(p, out pAvailable);
+                        balances.TryGetValue(currency, out pAvailable);
                 }
                 else
                     throw new Exception("BalanceIsEnoughError");
