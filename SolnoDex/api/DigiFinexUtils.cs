@@ -328,16 +328,16 @@ namespace SolnoDex.api
                             isAuthenticated = true;
                             // Builds the quoted list a","b","c. The surrounding quotes are added
                             // when the request string is assembled.
-                            string pairs = string.Join("\",\"", Balance.Currencies);
-                            ws.SendAsync("{\"id\":" + Balance.GetSeconds().ToString() + ", \"method\":\"balance.subscribe\", \"params\":[\"" + pairs + "\"]}", null);
+                            string currencies = string.Join("\",\"", Balance.Currencies);
+                            ws.SendAsync("{\"id\":" + Balance.GetSeconds().ToString() + ", \"method\":\"balance.subscribe\", \"params\":[\"" + currencies + "\"]}", null);
                         }
                     }
                     else if (data.Contains("balance.update"))
                     {
-                        var toke = JObject.Parse(data).SelectToken("$.params");
-                        if (toke is object)
+                        var token = JObject.Parse(data).SelectToken("$.params");
+                        if (token is object)
                         {
-                            var acds = JsonConvert.DeserializeObject<AccountDetails[]>(toke.ToString()).Where(x => Balance.Currencies.Contains(x.Asset));
+                            var acds = JsonConvert.DeserializeObject<AccountDetails[]>(token.ToString()).Where(x => Balance.Currencies.Contains(x.Asset));
                             lock (lockBalances)
                             {
                                 foreach (var acd in acds)
@@ -486,10 +486,10 @@ namespace SolnoDex.api
                 string json = GetRequest("spot/assets", "").GetAwaiter().GetResult();
                 if (json.Contains("list"))
                 {
-                    var toke = JObject.Parse(json).SelectToken("$.list");
-                    if (toke is object)
+                    var token = JObject.Parse(json).SelectToken("$.list");
+                    if (token is object)
                     {
-                        var acds = JsonConvert.DeserializeObject<AccountDetails[]>(toke.ToString()).Where(x => Balance.Currencies.Contains(x.Asset));
+                        var acds = JsonConvert.DeserializeObject<AccountDetails[]>(token.ToString()).Where(x => Balance.Currencies.Contains(x.Asset));
                         var newAssets = new Dictionary<string, BalanceElements>(acds.Count());
                         lock (lockBalances)
                         {
@@ -555,8 +555,8 @@ namespace SolnoDex.api
                     string json = GetRequest("deposit/history", "").GetAwaiter().GetResult();
                     if (json.Contains("data"))
                     {
-                        var toke = JObject.Parse(json).SelectToken("$.data");
-                        if (toke is object)
+                        var token = JObject.Parse(json).SelectToken("$.data");
+                        if (token is object)
                         {
                             // The history time is set as soon as a data token is found, even if
                             // parsing fails afterwards.
@@ -565,7 +565,7 @@ namespace SolnoDex.api
                             {
                                 // Only deposits with state 3 are reported. A repeated hash keeps
                                 // one entry.
-                                var transfers = JsonConvert.DeserializeObject<TransferHistory[]>(toke.ToString()).Where(x => x.Status == 3);
+                                var transfers = JsonConvert.DeserializeObject<TransferHistory[]>(token.ToString()).Where(x => x.Status == 3);
                                 int count = transfers.Count();
                                 if (count > 0)
                                 {
@@ -581,21 +581,21 @@ namespace SolnoDex.api
                     json = GetRequest("withdraw/history", "").GetAwaiter().GetResult();
                     if (json.Contains("data"))
                     {
-                        var toke = JObject.Parse(json).SelectToken("$.data");
-                        if (toke is object)
+                        var token = JObject.Parse(json).SelectToken("$.data");
+                        if (token is object)
                         {
                             historySent = DateTime.Now;
                             try
                             {
                                 // Withdrawals are not filtered by state.
-                                var transfers = JsonConvert.DeserializeObject<TransferHistory[]>(toke.ToString());
+                                var transfers = JsonConvert.DeserializeObject<TransferHistory[]>(token.ToString());
                                 int count = transfers.Count();
                                 if (count > 0)
                                 {
-                                    var depos = new Dictionary<string, HistoryItem>(count);
+                                    var withdrawals = new Dictionary<string, HistoryItem>(count);
                                     foreach (var item in transfers)
-                                        depos[item.TxId] = new HistoryItem { amount = item.Amount, symbol = item.Asset, createdAt = item.CreatedAt, type = "withdrawal" };
-                                    ret[1] = JsonSerialize.Serialize(depos);
+                                        withdrawals[item.TxId] = new HistoryItem { amount = item.Amount, symbol = item.Asset, createdAt = item.CreatedAt, type = "withdrawal" };
+                                    ret[1] = JsonSerialize.Serialize(withdrawals);
                                 }
                             }
                             catch (Exception ex) { SayError(ex, "GetDepositsWithdrawals"); }
