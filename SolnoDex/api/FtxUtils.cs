@@ -167,8 +167,8 @@ namespace SolnoDex.api {
                         Connected = true;
                     }
                 }
-                catch (Exception ex2) {
-                    SayError(ex2, "GetBalances");
+                catch (Exception ex) {
+                    SayError(ex, "GetBalances");
                 }
             }
             return Connected;
@@ -557,10 +557,9 @@ namespace SolnoDex.api {
         }
 
         private void Say(string pMessage) {
-            string msg = pMessage;
             Console.WriteLine(pMessage);
             OnMessage?.Invoke(this, new StringEventArgs() { Data = pMessage });
-            log.Trace(msg);
+            log.Trace(pMessage);
         }
 
         private void SayError(Exception pException, string pMethodName) {
@@ -584,14 +583,14 @@ namespace SolnoDex.api {
             if (CanGetHistory()) {
                 Connected = false;
                 string[] history = new string[2];
-                string t = "deposit";
-                string s = "deposits";
+                string type = "deposit";
+                string endpoint = "deposits";
                 // do two iterations
                 for (int i = 0; i < 2; i++) {
                     // get deposits
                     // GET /wallet/deposits Retrieve deposits history
                     // result [fee, txid, status, address, coin, size, sentTo, notes, time]
-                    string r = GetRequest("wallet/" + s);
+                    string r = GetRequest("wallet/" + endpoint);
                     if (!string.IsNullOrWhiteSpace(r)) {
                         try {
                             JToken data = JObject.Parse(r).SelectToken("$.result");
@@ -601,7 +600,7 @@ namespace SolnoDex.api {
                                 // Only entries whose status starts with "co" are kept, such as
                                 // confirmed or complete.
                                 foreach (var entry in JsonConvert.DeserializeObject<DWItem[]>(data.ToString()).Where(x => !string.IsNullOrEmpty(x.Status) && x.Status.ToLower().StartsWith("co"))) {
-                                    AddDWItem(d, entry, t);
+                                    AddDWItem(d, entry, type);
                                 }
                                 if (d.Count() > 0) {
                                     history[i] = JsonSerialize.Serialize(d);
@@ -613,8 +612,8 @@ namespace SolnoDex.api {
                         }
                     }
                     // get withdrawals
-                    t = "withdrawal";
-                    s = "withdrawals";
+                    type = "withdrawal";
+                    endpoint = "withdrawals";
                 }
                 historySent = DateTime.Now;
                 // Index 0 holds deposits and index 1 holds withdrawals. Null is returned only when
