@@ -111,7 +111,7 @@ namespace SolnoDex.api
         {
             var symbol = GetSymbol(pSymbol);
             var side = pVolume > 0.0m ? "buy" : "sell";
-            var pricePpn = pPrice;
+            var price = pPrice;
             var volumeAbs = Math.Abs(pVolume);
             // Only the buy amount is divided by the fee multiplier. OrderExecution multiplies buy
             // fills by the same factor, so the caller sees the volume it asked for.
@@ -125,7 +125,7 @@ namespace SolnoDex.api
                     var pxPrec = info.PricePrecision;
                     var amountPrec = info.AmountPrecision;
                     if (amountPrec > 0) volumeAbs = Math.Round(volumeAbs, amountPrec);
-                    if (pxPrec > 0) pricePpn = Math.Round(pricePpn, pxPrec);
+                    if (pxPrec > 0) price = Math.Round(price, pxPrec);
                 }
                 catch
                 {
@@ -135,7 +135,7 @@ namespace SolnoDex.api
             // at all.
             var result = PostRequest(side + "/" + symbol,
                 "amount=" + volumeAbs.ToString(CultureInfo.InvariantCulture) + "&price=" +
-                pricePpn.ToString(CultureInfo.InvariantCulture) + "&daily_order=True&fok_order=True").GetAwaiter()
+                price.ToString(CultureInfo.InvariantCulture) + "&daily_order=True&fok_order=True").GetAwaiter()
                 .GetResult();
             if (!string.IsNullOrEmpty(result) && result.Contains("id"))
                 try
@@ -215,7 +215,7 @@ namespace SolnoDex.api
         {
             await CreateConnection();
             var auth = "BITSTAMP " + Apikey;
-            var queryParams = APIENDPOINT + pMethod + "/";
+            var path = APIENDPOINT + pMethod + "/";
             var contentType = "application/x-www-form-urlencoded";
             var uuid4 = Guid.NewGuid().ToString();
             // The timestamp is in milliseconds since the Unix epoch, UTC. The same string goes
@@ -225,7 +225,7 @@ namespace SolnoDex.api
             // The signed text joins auth value, method, host, path, content type (only when there
             // is a body), nonce, timestamp, version and body in this exact order. Any change here
             // or in the header values makes the signature fail.
-            var queryString = auth + "POST" + httpClient.BaseAddress.Host + queryParams + (pParameters != null ? contentType : "") + uuid4 + timestamp + version +
+            var queryString = auth + "POST" + httpClient.BaseAddress.Host + path + (pParameters != null ? contentType : "") + uuid4 + timestamp + version +
                               pParameters;
             // Headers live on the shared client, so they are cleared and set again for every
             // request. This keeps old nonces and signatures from being sent twice.
@@ -247,9 +247,9 @@ namespace SolnoDex.api
 
             try
             {
-                var result = await (await httpClient.PostAsync(queryParams, stringContent)).Content
+                var result = await (await httpClient.PostAsync(path, stringContent)).Content
                     .ReadAsStringAsync();
-                Say(queryParams + "> " + result);
+                Say(path + "> " + result);
                 return result;
             }
             catch (Exception e)
