@@ -640,30 +640,30 @@ internal class BybitUtils : StockAPI {
                 // both added into the same dictionary. Pass 2 clears it and collects only
                 // successful withdrawals.
                 for(int i = 0; i<3; i++) {
-                    string depositHistoryAll;
+                    string history;
                     if(i==0) {
-                        depositHistoryAll = GetRequest("v2/private/wallet/fund/records", "&limit=50");
+                        history = GetRequest("v2/private/wallet/fund/records", "&limit=50");
                     } else if (i == 1) {
-                        depositHistoryAll = GetRequest("v2/private/wallet/fund/records", "&coin=USDT&limit=50");
+                        history = GetRequest("v2/private/wallet/fund/records", "&coin=USDT&limit=50");
                     }
                     else {
-                        depositHistoryAll = GetRequest("v2/private/wallet/withdraw/list", "&limit=50&status=Success");
+                        history = GetRequest("v2/private/wallet/withdraw/list", "&limit=50&status=Success");
                         depositHistory.Clear();
                     }
 
-                    if (!string.IsNullOrWhiteSpace(depositHistoryAll) && depositHistoryAll.Contains("result") && depositHistoryAll.Contains("data") && depositHistoryAll.Contains("ret_msg") && depositHistoryAll.ToUpper().Contains("\"OK\"")) {
-                        var records = JObject.Parse(depositHistoryAll).SelectToken("$.result.data");
+                    if (!string.IsNullOrWhiteSpace(history) && history.Contains("result") && history.Contains("data") && history.Contains("ret_msg") && history.ToUpper().Contains("\"OK\"")) {
+                        var records = JObject.Parse(history).SelectToken("$.result.data");
                         if (records != null) {
                             Connected = true; // GOOD 
                             try {
                                 var data = JsonConvert.DeserializeObject<DWItem[]>(records.ToString());
                                 if (data != null) {
-                                    foreach (var de in data) {
+                                    foreach (var record in data) {
                                         if(i<2) { // first 2 calls
-                                            AddDWItem(depositHistory, de, de.Exec_time, "deposit");
+                                            AddDWItem(depositHistory, record, record.Exec_time, "deposit");
                                         }
                                         else {//last
-                                            AddDWItem(depositHistory, de, de.Timestamp, "withdrawal");
+                                            AddDWItem(depositHistory, record, record.Timestamp, "withdrawal");
                                         }
                                     }
                                 }
