@@ -56,8 +56,8 @@ namespace SolnoDex.api
                 {
                     // FirstOrDefault on a struct array yields a zeroed ExchangeInfo when the
                     // symbol is missing. The precision checks below then skip rounding.
-                    ExchangeInfo fil = Filters.FirstOrDefault(x => x.Symbol == symbol);
-                    int amountPrecision = fil.AmountPrecision;
+                    ExchangeInfo filter = Filters.FirstOrDefault(x => x.Symbol == symbol);
+                    int amountPrecision = filter.AmountPrecision;
                     if (amountPrecision > 0)
                     {
                         // Math.Round uses banker's rounding, so values exactly halfway go to the
@@ -65,7 +65,7 @@ namespace SolnoDex.api
                         // whole units.
                         quantity = Math.Round(quantity, amountPrecision);
                     }
-                    int pricePrecision = fil.PricePrecision;
+                    int pricePrecision = filter.PricePrecision;
                     if (pricePrecision > 0)
                     {
                         price = Math.Round(price, pricePrecision);
@@ -328,10 +328,10 @@ namespace SolnoDex.api
             {
                 try
                 {
-                    ExchangeInfo fil = Filters.FirstOrDefault(x => x.Symbol == symbol);
+                    ExchangeInfo filter = Filters.FirstOrDefault(x => x.Symbol == symbol);
                     // A zero or missing minimum falls back to the base rule instead of accepting
                     // any volume.
-                    decimal minAmount = fil.MinOrderAmount;
+                    decimal minAmount = filter.MinOrderAmount;
                     if (minAmount > 0)
                     {
                         return (pVolume >= minAmount);
@@ -395,10 +395,10 @@ namespace SolnoDex.api
                     // Matching is by uppercase code against Balance.Currencies.
                     IEnumerable<AccountDetails> tracked = all.Where(x => models.Balance.Currencies.Contains(x.Asset.ToUpper()));
                     Connected = true;
-                    Dictionary<string, models.BalanceElements> src = new Dictionary<string, models.BalanceElements>(tracked.Count());
+                    Dictionary<string, models.BalanceElements> assets = new Dictionary<string, models.BalanceElements>(tracked.Count());
                     foreach (AccountDetails c in tracked)
                     {
-                        src.Add(c.Asset.ToUpper(), new models.BalanceElements { free = c.Free, locked = c.Locked });
+                        assets.Add(c.Asset.ToUpper(), new models.BalanceElements { free = c.Free, locked = c.Locked });
                         // The probe currency ends up as the last asset with a positive free
                         // balance. If there is none, it is the first one listed.
                         if (c.Free > 0 || currencyToCheckIsAlive == null)
@@ -407,11 +407,11 @@ namespace SolnoDex.api
                         }
                     }
                     // The stored snapshot is left untouched when no tracked currency appears.
-                    if (src.Count > 0)
+                    if (assets.Count > 0)
                     {
                         models.Balance.Assets[this.ExchangeName] = new models.ExchangeBalances
                         {
-                            balances = src,
+                            balances = assets,
                             updatedAt = models.Balance.DateTimeISO()
                         };
                     }
