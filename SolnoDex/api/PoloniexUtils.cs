@@ -391,7 +391,7 @@ namespace SolnoDex.api
             {
 	            if(data.Contains("\"channel\":\"balances\""))
 	            {
-		            AccountDetails[] items = JsonConvert.DeserializeObject<AccountDetails[]>(((JToken)((JContainer)JObject.Parse(data)).SelectToken("$.data")).ToString());
+		            AccountDetails[] items = JsonConvert.DeserializeObject<AccountDetails[]>(JObject.Parse(data).SelectToken("$.data").ToString());
 		            if (items != null)
 			            foreach (AccountDetails item in items)
 			            {
@@ -409,7 +409,7 @@ namespace SolnoDex.api
 	            }
 	            else if (data.Contains("\"channel\":\"orders\""))
 	            {
-		            OrderWS[] items = JsonConvert.DeserializeObject<OrderWS[]>(((JToken)((JContainer)JObject.Parse(data)).SelectToken("$.data")).ToString());
+		            OrderWS[] items = JsonConvert.DeserializeObject<OrderWS[]>(JObject.Parse(data).SelectToken("$.data").ToString());
 		            if (items != null)
 			            foreach (OrderWS item in items)
 			            {
