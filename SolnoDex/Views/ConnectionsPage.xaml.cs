@@ -37,9 +37,9 @@ namespace SolnoDex.Views {
         {
             if (!wasInitialized)
             {
-                var windows = Window.GetWindow(this) as NavigationWindow;
-                windows.ShowsNavigationUI = false;
-                windows.Closing += delegate (object sender1, CancelEventArgs e1) //при закрытии окна
+                var window = Window.GetWindow(this) as NavigationWindow;
+                window.ShowsNavigationUI = false;
+                window.Closing += delegate (object sender1, CancelEventArgs e1) //при закрытии окна
                 {
                     e1.Cancel = true;
                     Application.Current.MainWindow.Visibility = Visibility.Hidden;
